@@ -542,7 +542,7 @@ namespace TDPRegistrationTool
                 LblPollingInterval.Content = pollingData.PollingInterval;
                 CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "UpdateInfo", pollingData.UploadInterval, Microsoft.Win32.RegistryValueKind.DWord);
 
-                if(lastDataCreationUtc != pollingData.DataCreationUtc && agentStatus != AgentStatus.Gone)
+                if(lastDataCreationUtc != pollingData.DataCreationUtc && agentStatus != AgentStatus.REMOVED)
                 {
                     Utils.Verbose("BtnManualPoll_Click: lastDataCreationUtc=" + lastDataCreationUtc + ", pollingData.DataCreationUtc=" + pollingData.DataCreationUtc, TdpModule.TDPReg, _encryptDebugLog);
                     var cfg = CommUtils.ReceivePolicyData(TdpModule.TDPReg, _primaryTargetServer, _useSsl, _proxySetting, _encryptDebugLog);
@@ -579,9 +579,9 @@ namespace TDPRegistrationTool
                 if (lastAgentStatus != agentStatus)
                 {
                     Utils.Verbose("BtnManualPoll_Click: AgentStatus is changed from " + lastAgentStatus + " to " + agentStatus, TdpModule.TDPReg, _encryptDebugLog);
-                    if (agentStatus == AgentStatus.Thawed ||
-                        agentStatus == AgentStatus.WaitCommandAccept ||
-                        agentStatus == AgentStatus.Received)
+                    if (agentStatus == AgentStatus.NORMAL ||
+                        agentStatus == AgentStatus.REMOTE_LOCK ||
+                        agentStatus == AgentStatus.REMOTE_WIPE)
                     {
                         if (CommUtils.SendReceivedCommand(TdpModule.TDPReg, _primaryTargetServer, _useSsl, _proxySetting, agentStatus, _encryptDebugLog) == HttpStatusCode.OK)
                         {

@@ -295,7 +295,7 @@ namespace MainService
                             Utils.Verbose("HandleDeviceChangeMessage: CurrentLockState=" + currentLockState, TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
                             // Returning here leaves _lastReceivedMessage untouched, so arrivals
                             // while unlocked never start the duplicate window.
-                            if (currentLockState != HidLockState.Locked) {
+                            if (currentLockState != HidLockState.LOCK) {
                                 Utils.Verbose("HandleDeviceChangeMessage: Not locked.", TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
                                 return;
                             }
@@ -319,27 +319,27 @@ namespace MainService
                             Utils.Verbose("HandleDeviceChangeMessage: Size " + devBroadcastDeviceinterface.dbcc_Size, TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
                             Utils.Verbose("HandleDeviceChangeMessage: Name " + devBroadcastDeviceinterface.dbcc_name, TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
                             Utils.Verbose("HandleDeviceChangeMessage: DeviceName " + GetDeviceName(devBroadcastDeviceinterface), TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
-                            // Factor defaults to ActionFactor.Unlocked and is compared below by
+                            // Factor defaults to ActionFactor.NONE and is compared below by
                             // its text against enum names.
-                            var actionFactor = CommonUtils.GetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "Factor", ActionFactor.Unlocked).ToString();
+                            var actionFactor = CommonUtils.GetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "Factor", ActionFactor.NONE).ToString();
                             Utils.Verbose("HandleDeviceChangeMessage: actionFactor=" + actionFactor, TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
                             // These four factors end handling without action; any other factor
                             // means the system was locked for another reason and goes on to
                             // re-lock.
-                            if (actionFactor == ActionFactor.Unlocked.ToString() || actionFactor == ActionFactor.UnlockKeyAttached.ToString() || actionFactor == ActionFactor.RemovableUnlocked.ToString() || actionFactor == ActionFactor.NoPowerLine.ToString())
+                            if (actionFactor == ActionFactor.NONE.ToString() || actionFactor == ActionFactor.UNLOCKKEY.ToString() || actionFactor == ActionFactor.REMOVABLE_MEDIA_FOUND.ToString() || actionFactor == ActionFactor.REMOVABLE_MEDIA_NOT_FOUND.ToString())
                             {
                                 return;
                             }
                             Utils.Verbose("HandleDeviceChangeMessage: System is already locked due to " + actionFactor, TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
                             // While a timed force unlock is active, nothing is done. Otherwise it
-                            // re-locks, optionally starts the alarm, and then records Locked in
+                            // re-locks, optionally starts the alarm, and then records LOCK in
                             // TdpSvc.
                             if (!TdpSvc.TimedForceUnlock) {
                                 SvcUtils.HidReLock(TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
                                 if (TdpSvc.Obj.UseSoundAlarm) {
                                     SoundUtils.StartAlarm(TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
                                 }
-                                TdpSvc.CurrentLockState = HidLockState.Locked;
+                                TdpSvc.CurrentLockState = HidLockState.LOCK;
                             }
                             // Returning here skips the "Not an Interface Device" log that follows
                             // the inner switch.
@@ -354,8 +354,8 @@ namespace MainService
                             _drives[driveLetter] = driveInfo;
                             Utils.Verbose("HandleDeviceChangeMessage: Device attached : " + driveLetter, TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
                             // Lets TdpSvcUtils check whether the arriving drive is an unlock key,
-                            // passing UnlockKeyAttached as the factor.
-                            TdpSvcUtils.CheckRemovableDrive(driveLetter, ActionFactor.UnlockKeyAttached);
+                            // passing UNLOCKKEY as the factor.
+                            TdpSvcUtils.CheckRemovableDrive(driveLetter, ActionFactor.UNLOCKKEY);
                             break;
                         // The remaining device types take no action and fall through to the log
                         // after the switch.
@@ -382,9 +382,9 @@ namespace MainService
                     _drives.Remove(driveLetterUnused);
                     Utils.Verbose("HandleDeviceChangeMessage: Device removed : " + driveLetterUnused, TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
                     // When the removed letter is the unlock-key drive, force unlock is cleared in
-                    // memory and in the registry, and the factor becomes ManualLock.
+                    // memory and in the registry, and the factor becomes NOMEDIA.
                     if (TdpSvc.UnlockKeyDrive == driveLetterUnused) {
-                        TdpSvc.ForceUnlockFactor = ActionFactor.ManualLock;
+                        TdpSvc.ForceUnlockFactor = ActionFactor.NOMEDIA;
                         TdpSvc.ForceUnlock = false;
                         SvcUtils.ResetRegForceUnlock();
                         Utils.Verbose("HandleDeviceChangeMessage: Unlock Key is Removed", TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);

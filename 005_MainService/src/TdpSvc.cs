@@ -25,7 +25,7 @@ namespace MainService
 {
     public class TdpSvc : ServiceBase
     {
-        const TdpModule ModuleName = TdpModule.MAINSERVICE;
+        const TdpModule ModuleName = TdpModule.MODULE_MAINSERVICE;
         internal static HidLockState CurrentLockState = HidLockState.UNLOCK;
 
         private System.ComponentModel.IContainer components = null;
@@ -1683,7 +1683,7 @@ namespace MainService
             Utils.Verbose("LoadSettings: _checkSsid=" + _checkSsid + ", _checkWifiProfile=" + _checkWifiProfile
                  + ", Obj.WifiChecktype=" + (WifiCheckType)Obj.WifiChecktype + ", Obj.Ssid=" + Obj.Ssid, ModuleName, EncryptDebugLog);
 
-            if (_checkSsid || _checkWifiProfile && Obj.WifiChecktype == (int)WifiCheckType.SSIDMatch)
+            if (_checkSsid || _checkWifiProfile && Obj.WifiChecktype == (int)WifiCheckType.Registered)
             {
                 if (string.IsNullOrEmpty(Obj.Ssid))
                 {
