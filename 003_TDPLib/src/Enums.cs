@@ -3,6 +3,7 @@ namespace TDPLib
     public enum TdpModule
     {
         MODULE_MAINSERVICE,
+        MODULE_COMMSERVICE,
         TDPReg,
         SETTING
     }
