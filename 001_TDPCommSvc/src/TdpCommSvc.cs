@@ -74,7 +74,7 @@ namespace TDPCommSvc
         }
 
         // One polling round, as BtnManualPoll_Click does it.
-        internal void Poll()
+        public void Poll()
         {
             var primary = CommonUtils.GetRegistryValue(SubKey, Consts.ValueNamePrimaryTargetServer, Consts.PrimePrimaryServer).ToString();
             var secondary = CommonUtils.GetRegistryValue(SubKey, Consts.ValueNameSecondaryTargetServer, Consts.PrimeSecondaryServer).ToString();

@@ -173,7 +173,8 @@ namespace TDPLib
             if (args.Length < 1 || args[0].Length != 8) return 1;
             var serial = args[0].ToUpperInvariant();
             if (args.Length > 1) primaryServer = args[1];
-            if (!CommonUtils.IsFqdn(primaryServer) && !CommonUtils.IsIpAddress(primaryServer) && primaryServer != "localhost") return 1;
+            var host = primaryServer.Split(':')[0];
+            if (!CommonUtils.IsFqdn(host) && !CommonUtils.IsIpAddress(host)) return 1;
             var uuid = CommonUtils.GetUuid();
             if (string.IsNullOrEmpty(uuid) || CommonUtils.IsFakeUuid(uuid)) return 2;
 

@@ -1,0 +1,184 @@
+/*
+ * Stand-in for System.Management (WMI), which Mono does not implement. Copied beside the programs on
+ * non-Windows builds, where Mono loads it in place of its own. Queries answer from this Linux host:
+ * Win32_ComputerSystemProduct has the machine UUID (/sys/class/dmi/id/product_uuid, else
+ * /etc/machine-id); every other class has no rows. Watchers of RegistryValueChangeEvent raise
+ * EventArrived when that HKEY_LOCAL_MACHINE value changes; other event queries raise nothing.
+ */
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Microsoft.Win32;
+
+namespace System.Management
+{
+    public class ManagementException : Exception
+    {
+        public ManagementException(string message) : base(message) { }
+    }
+
+    public class PropertyData
+    {
+        public object Value { get; set; }
+    }
+
+    public class PropertyDataCollection
+    {
+        internal readonly Dictionary<string, object> Values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        public PropertyData this[string name] => new PropertyData { Value = Values.TryGetValue(name, out var v) ? v : null };
+    }
+
+    public class ManagementBaseObject : IDisposable
+    {
+        public PropertyDataCollection Properties { get; } = new PropertyDataCollection();
+
+        public object this[string name]
+        {
+            get => Properties[name].Value;
+            set => Properties.Values[name] = value;
+        }
+
+        public void Dispose() { }
+    }
+
+    public class ManagementObject : ManagementBaseObject
+    {
+        public ManagementObject() { }
+
+        public ManagementObject(string scope, string path, object options)
+        {
+            throw new ManagementException("Not found: " + path);
+        }
+
+        public ManagementBaseObject GetMethodParameters(string methodName) => new ManagementBaseObject();
+
+        public ManagementBaseObject InvokeMethod(string methodName, ManagementBaseObject inParameters, object options) => null;
+    }
+
+    public class ManagementObjectCollection : IEnumerable, IDisposable
+    {
+        private readonly List<ManagementObject> _items;
+        internal ManagementObjectCollection(List<ManagementObject> items) { _items = items; }
+        public int Count => _items.Count;
+        public ManagementObjectEnumerator GetEnumerator() => new ManagementObjectEnumerator(_items.GetEnumerator());
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        public void Dispose() { }
+
+        public class ManagementObjectEnumerator : IEnumerator, IDisposable
+        {
+            private List<ManagementObject>.Enumerator _inner;
+            internal ManagementObjectEnumerator(List<ManagementObject>.Enumerator inner) { _inner = inner; }
+            public ManagementBaseObject Current => _inner.Current;
+            object IEnumerator.Current => Current;
+            public bool MoveNext() => _inner.MoveNext();
+            public void Reset() { }
+            public void Dispose() { }
+        }
+    }
+
+    public class ManagementObjectSearcher : IDisposable
+    {
+        private readonly string _query;
+
+        public ManagementObjectSearcher(string query) : this(@"root\CIMV2", query) { }
+
+        public ManagementObjectSearcher(string scope, string query)
+        {
+            _query = query;
+        }
+
+        public ManagementObjectCollection Get()
+        {
+            var items = new List<ManagementObject>();
+            var match = Regex.Match(_query, @"FROM\s+(\w+)", RegexOptions.IgnoreCase);
+            if (match.Success && match.Groups[1].Value.Equals("Win32_ComputerSystemProduct", StringComparison.OrdinalIgnoreCase))
+            {
+                var uuid = MachineUuid();
+                if (uuid != null) items.Add(new ManagementObject { ["UUID"] = uuid });
+            }
+            return new ManagementObjectCollection(items);
+        }
+
+        private static string MachineUuid()
+        {
+            foreach (var path in new[] { "/sys/class/dmi/id/product_uuid", "/etc/machine-id" })
+            {
+                try
+                {
+                    var text = File.ReadAllText(path).Trim().Replace("-", string.Empty).ToUpperInvariant();
+                    if (text.Length == 32)
+                        return $"{text.Substring(0, 8)}-{text.Substring(8, 4)}-{text.Substring(12, 4)}-{text.Substring(16, 4)}-{text.Substring(20)}";
+                }
+                catch (Exception)
+                {
+                    // not readable here
+                }
+            }
+            return null;
+        }
+
+        public void Dispose() { }
+    }
+
+    public class WqlEventQuery
+    {
+        public string QueryString { get; }
+        public WqlEventQuery(string query) { QueryString = query; }
+    }
+
+    public class EventArrivedEventArgs : EventArgs
+    {
+        public ManagementBaseObject NewEvent { get; internal set; }
+    }
+
+    public delegate void EventArrivedEventHandler(object sender, EventArrivedEventArgs e);
+
+    public class ManagementEventWatcher : IDisposable
+    {
+        private Timer _timer;
+        private string _last;
+
+        public ManagementEventWatcher() { }
+        public ManagementEventWatcher(WqlEventQuery query) { Query = query; }
+
+        public WqlEventQuery Query { get; set; }
+        public event EventArrivedEventHandler EventArrived;
+
+        public void Start()
+        {
+            var text = Query?.QueryString ?? string.Empty;
+            if (text.IndexOf("RegistryValueChangeEvent", StringComparison.OrdinalIgnoreCase) < 0) return;
+            var keyPath = Regex.Match(text, @"KeyPath\s*=\s*'([^']*)'").Groups[1].Value.Replace(@"\\", @"\");
+            var valueName = Regex.Match(text, @"ValueName\s*=\s*'([^']*)'").Groups[1].Value;
+            _last = Read(keyPath, valueName);
+            _timer = new Timer(_ =>
+            {
+                var now = Read(keyPath, valueName);
+                if (now == _last) return;
+                _last = now;
+                EventArrived?.Invoke(this, new EventArrivedEventArgs { NewEvent = new ManagementBaseObject() });
+            }, null, 1000, 1000);
+        }
+
+        private static string Read(string keyPath, string valueName)
+        {
+            using (var key = Registry.LocalMachine.OpenSubKey(keyPath))
+            {
+                var value = key?.GetValue(valueName);
+                return value is byte[] bytes ? Convert.ToBase64String(bytes) : value?.ToString();
+            }
+        }
+
+        public void Stop()
+        {
+            _timer?.Dispose();
+            _timer = null;
+        }
+
+        public void Dispose() => Stop();
+    }
+}
