@@ -71,6 +71,23 @@ namespace TDPLib.Tests
         }
     }
 
+    public class LocationLogTests
+    {
+        [Fact]
+        public void CleanupLocationLogsDeletesOnlyLogsOlderThan90Days()
+        {
+            Directory.CreateDirectory(Consts.LogPath);
+            var old = Consts.LogPath + "Location_20000101.csv";
+            var recent = Consts.LogPath + "Location_" + DateTime.Today.AddDays(-89).ToString("yyyyMMdd") + ".csv";
+            File.WriteAllText(old, "x");
+            File.WriteAllText(recent, "x");
+            SvcUtils.CleanupLocationLogs(TdpModule.SETTING, false);
+            Assert.False(File.Exists(old));
+            Assert.True(File.Exists(recent));
+            File.Delete(recent);
+        }
+    }
+
     // Runs against the WiFi and modem stand-in, whose state is in the TDP_DEVICES_DIR folder.
     public class DeviceTests : IDisposable
     {
