@@ -1,0 +1,36 @@
+/*
+ * Stand-in for the Windows programs that MainService runs, copied under their names beside it (and
+ * auditpol where the start command puts it); each copy acts by its own file name:
+ * - OBLock64.exe (the HID lock tool): "oblock" / "obunlock" record the state where MainService reads
+ *   it, HKLM\SOFTWARE\CalnoRex\CalnoRexTools State = 2 (locked) / 1 (unlocked). No input is blocked.
+ * - auditpol.exe: accepts the audit settings and changes nothing.
+ * - uEFI Flash Erase Writer.exe (the wipe tool): erases nothing; it appends the time and its arguments
+ *   to wipe.log in the folder named by TDP_DEVICES_DIR and succeeds.
+ */
+using System;
+using System.IO;
+using Microsoft.Win32;
+
+static class WindowsTools
+{
+    static int Main(string[] args)
+    {
+        var name = Path.GetFileNameWithoutExtension(Environment.GetCommandLineArgs()[0]);
+        switch (name)
+        {
+            case "OBLock64":
+                if (args.Length != 1 || args[0] != "oblock" && args[0] != "obunlock") return 1;
+                using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\CalnoRex\CalnoRexTools"))
+                {
+                    key.SetValue("State", args[0] == "oblock" ? 2 : 1, RegistryValueKind.DWord);
+                }
+                return 0;
+            case "uEFI Flash Erase Writer":
+                var dir = Environment.GetEnvironmentVariable("TDP_DEVICES_DIR") ?? ".";
+                File.AppendAllText(Path.Combine(dir, "wipe.log"), DateTime.Now.ToString("s") + " " + string.Join(" ", args) + Environment.NewLine);
+                return 0;
+            default:
+                return 0;
+        }
+    }
+}
