@@ -211,7 +211,7 @@ namespace TDPLib
             using RegistryKey registryKey = Registry.LocalMachine.CreateSubKey("SOFTWARE\\CalnoRex\\TDP");
             if (registryKey == null) { return; }
             registryKey.SetValue("LockStatus", (int)state, RegistryValueKind.DWord);
-            registryKey.SetValue("Factor", fac, RegistryValueKind.String);
+            registryKey.SetValue("Factor", fac.ToString(), RegistryValueKind.String);
             registryKey.Flush();
         }
 
@@ -220,7 +220,7 @@ namespace TDPLib
             using RegistryKey registryKey = Registry.LocalMachine.CreateSubKey("SOFTWARE\\CalnoRex\\TDP");
             if (registryKey == null) { return; }
             registryKey.SetValue("ForceUnlock", 1, RegistryValueKind.DWord);
-            registryKey.SetValue("ForceUnlockFactor", fac, RegistryValueKind.String);
+            registryKey.SetValue("ForceUnlockFactor", fac.ToString(), RegistryValueKind.String);
             registryKey.Flush();
         }
 

@@ -144,7 +144,7 @@ namespace MainService
                 Information = information
             });
             Utils.Verbose("AddEventLog: " + entry, ModuleName, TdpSvc.EncryptDebugLog);
-            CommonUtils.AppendText(Consts.LogPath + Consts.ActionLogFile, entry + Environment.NewLine, Encoding.UTF8);
+            CommonUtils.AppendText(Consts.LogPath + Consts.ActionLogFile, entry + Environment.NewLine, new UTF8Encoding(false));
         }
 
         // Writes to the Windows event log under the service's name.

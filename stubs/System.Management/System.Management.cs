@@ -124,10 +124,15 @@ namespace System.Management
         public void Dispose() { }
     }
 
-    public class WqlEventQuery
+    public class EventQuery
     {
         public string QueryString { get; }
-        public WqlEventQuery(string query) { QueryString = query; }
+        public EventQuery(string query) { QueryString = query; }
+    }
+
+    public class WqlEventQuery : EventQuery
+    {
+        public WqlEventQuery(string query) : base(query) { }
     }
 
     public class EventArrivedEventArgs : EventArgs
@@ -143,9 +148,9 @@ namespace System.Management
         private string _last;
 
         public ManagementEventWatcher() { }
-        public ManagementEventWatcher(WqlEventQuery query) { Query = query; }
+        public ManagementEventWatcher(EventQuery query) { Query = query; }
 
-        public WqlEventQuery Query { get; set; }
+        public EventQuery Query { get; set; }
         public event EventArrivedEventHandler EventArrived;
 
         public void Start()

@@ -15,22 +15,23 @@ static class WindowsTools
 {
     static int Main(string[] args)
     {
+        // A copy's name may carry a prefix (mono-service's program folder has no trailing separator).
         var name = Path.GetFileNameWithoutExtension(Environment.GetCommandLineArgs()[0]);
-        switch (name)
+        if (name.EndsWith("OBLock64"))
         {
-            case "OBLock64":
-                if (args.Length != 1 || args[0] != "oblock" && args[0] != "obunlock") return 1;
-                using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\CalnoRex\CalnoRexTools"))
-                {
-                    key.SetValue("State", args[0] == "oblock" ? 2 : 1, RegistryValueKind.DWord);
-                }
-                return 0;
-            case "uEFI Flash Erase Writer":
-                var dir = Environment.GetEnvironmentVariable("TDP_DEVICES_DIR") ?? ".";
-                File.AppendAllText(Path.Combine(dir, "wipe.log"), DateTime.Now.ToString("s") + " " + string.Join(" ", args) + Environment.NewLine);
-                return 0;
-            default:
-                return 0;
+            if (args.Length != 1 || args[0] != "oblock" && args[0] != "obunlock") return 1;
+            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\CalnoRex\CalnoRexTools"))
+            {
+                key.SetValue("State", args[0] == "oblock" ? 2 : 1, RegistryValueKind.DWord);
+            }
+            return 0;
         }
+        if (name.EndsWith("uEFI Flash Erase Writer"))
+        {
+            var dir = Environment.GetEnvironmentVariable("TDP_DEVICES_DIR") ?? ".";
+            File.AppendAllText(Path.Combine(dir, "wipe.log"), DateTime.Now.ToString("s") + " " + string.Join(" ", args) + Environment.NewLine);
+            return 0;
+        }
+        return 0;
     }
 }

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the user32.dll calls MainService's hidden window makes (device and power-setting
  * notifications). There is no Windows message system here: each registration succeeds with a handle
- * that is never used, and no notification is sent. Built as user32.dll.so beside the program.
+ * that is never used, and no notification is sent. Built as libuser32.so beside the program.
  */
 #include <stdint.h>
 
