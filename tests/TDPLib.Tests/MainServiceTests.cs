@@ -1,0 +1,267 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
+using CommonLib;
+using MainService;
+using Microsoft.Win32;
+using Xunit;
+
+// The tests share the registry, the device folder and TdpSvc's static state.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TDPLib.Tests
+{
+    // MainService's checks and actions, through TdpSvc, TdpSvcUtils and HiddenForm as the service joins them.
+    public class MainServiceTests : IDisposable
+    {
+        private const BindingFlags Members = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+        private const string Unmatched = "198.51.100.77";
+        private readonly TdpSvc _svc = new TdpSvc();
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+
+        public MainServiceTests()
+        {
+            Directory.CreateDirectory(_dir);
+            Environment.SetEnvironmentVariable("TDP_DEVICES_DIR", _dir);
+            Directory.CreateDirectory(Consts.LogPath);
+            // Mono's program folder has no trailing separator: the tools go where the code then looks.
+            foreach (var tool in new[] { "OBLock64.exe", "uEFI Flash Erase Writer.exe" })
+                if (!File.Exists(Consts.InstallDirectory + tool))
+                    File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, tool), Consts.InstallDirectory + tool);
+            Registry.LocalMachine.DeleteSubKeyTree(Consts.RegSubKeyTdp, false);
+            Registry.LocalMachine.DeleteSubKeyTree(Consts.RegKeyObTools, false);
+            CommonUtils.SetRegistryValue(Consts.RegSubKeyTdp, Consts.ValueNameRegistered, "true", RegistryValueKind.String);
+            foreach (var field in typeof(TdpSvc).GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
+                if (field.FieldType.IsValueType && !field.IsLiteral && !field.IsInitOnly)
+                    field.SetValue(null, Activator.CreateInstance(field.FieldType));
+            TdpSvc.IsDisplayOn = true;
+            TdpSvc.IsRegistered = true;
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_dir, true);
+        }
+
+        private object Call(string name, params object[] args) =>
+            typeof(TdpSvc).GetMethod(name, Members).Invoke(_svc, args);
+
+        private void Check(bool now = true)
+        {
+            typeof(TdpSvc).GetField("_nextCheckUtc", Members).SetValue(_svc, DateTime.MinValue);
+            Call("CheckStatus", Enum.ToObject(typeof(TdpSvc).GetNestedType("ExecuteTiming", Members), now ? 0 : 1));
+        }
+
+        private void Policy(int policies, string gateway = "", Action<Settings> more = null)
+        {
+            var settings = new Settings { PolicyId = "P1", Policies = policies, DefaultGateway = gateway, PassMiss = 5, GeoFence = new List<Location>(), OffHour = new List<Period>() };
+            more?.Invoke(settings);
+            CommUtils.SetPolicy(settings, TdpModule.SETTING, false);
+            Call("LoadSettings");
+        }
+
+        private static string Reg(string name) => CommonUtils.GetRegistryValue(Consts.RegSubKeyTdp, name, "").ToString();
+        private static string ObToolsState => CommonUtils.GetRegistryValue(Consts.RegKeyObTools, Consts.ValueNameState, 0).ToString();
+
+        private static void AssertLock(HidLockState state, ActionFactor factor)
+        {
+            Assert.Equal(state, TdpSvc.CurrentLockState);
+            Assert.Equal(((int)state).ToString(), Reg(Consts.ValueNameLockStatus));
+            Assert.Equal(factor.ToString(), Reg(Consts.ValueNameFactor));
+            Assert.Equal(state == HidLockState.LOCK ? "2" : "1", ObToolsState);
+        }
+
+        private static string MachineGateway() =>
+            NetworkInterface.GetAllNetworkInterfaces()
+                .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                .SelectMany(n => n.GetIPProperties().GatewayAddresses).Select(g => g.Address.ToString()).First();
+
+        private static void Send(Form form, int msg, int wParam, byte[] lParam)
+        {
+            var buffer = Marshal.AllocHGlobal(1024);
+            Marshal.Copy(new byte[1024], 0, buffer, 1024);
+            Marshal.Copy(lParam, 0, buffer, lParam.Length);
+            var args = new object[] { Message.Create(IntPtr.Zero, msg, (IntPtr)wParam, buffer) };
+            typeof(HiddenForm).GetMethod("WndProc", Members).Invoke(form, args);
+            Marshal.FreeHGlobal(buffer);
+        }
+
+        private static byte[] Ints(params int[] values) => values.SelectMany(BitConverter.GetBytes).ToArray();
+
+        [Fact]
+        public void PolicyIsLoadedFromPolicyData()
+        {
+            Policy(16 | 512, "192.0.2.9, 192.0.2.10", s => { s.UnlockKey = "K1"; s.TimerLockHour = 3; });
+            Assert.Equal("K1", TdpSvc.Obj.UnlockKey);
+            Assert.True((bool)typeof(TdpSvc).GetField("_checkDg", Members).GetValue(_svc));
+            Assert.Equal(new[] { IPAddress.Parse("192.0.2.9"), IPAddress.Parse("192.0.2.10") },
+                (IPAddress[])typeof(TdpSvc).GetField("_registeredDgAddresses", Members).GetValue(_svc));
+            Assert.Equal(TimeSpan.FromHours(3), typeof(TdpSvc).GetField("_timerLockSpan", Members).GetValue(_svc));
+        }
+
+        [Fact]
+        public void GatewayMismatchLocksAndItsEndUnlocks()
+        {
+            Policy(16, Unmatched);
+            Check();
+            AssertLock(HidLockState.LOCK, ActionFactor.GATEWAY);
+            Assert.Contains("\"Factor\":\"Default Gateway Address\"", File.ReadAllText(Consts.LogPath + Consts.ActionLogFile));
+
+            Policy(16, MachineGateway());
+            Check();
+            AssertLock(HidLockState.UNLOCK, ActionFactor.RECOVERED);
+        }
+
+        [Fact]
+        public void RemoteLockAndUnlockFollowClientStatus()
+        {
+            Policy(0);
+            CommonUtils.SetRegistryValue(Consts.RegSubKeyTdp, Consts.ValueNameClientStatus, (int)AgentStatus.REMOTE_LOCK, RegistryValueKind.DWord);
+            Call("Timer_Elapsed", null, null);
+            AssertLock(HidLockState.LOCK, ActionFactor.REMOTELOCK_CLOUD);
+
+            CommonUtils.SetRegistryValue(Consts.RegSubKeyTdp, Consts.ValueNameClientStatus, (int)AgentStatus.NORMAL, RegistryValueKind.DWord);
+            Call("Timer_Elapsed", null, null);
+            AssertLock(HidLockState.UNLOCK, ActionFactor.REMOTEUNLOCK_CLOUD);
+        }
+
+        [Fact]
+        public void RemoteWipeLocksAndRunsTheWipeTool()
+        {
+            Policy(0);
+            CommonUtils.SetRegistryValue(Consts.RegSubKeyTdp, Consts.ValueNameClientStatus, (int)AgentStatus.REMOTE_WIPE, RegistryValueKind.DWord);
+            Call("_watcher2_EventArrived", null, null);
+            AssertLock(HidLockState.LOCK, ActionFactor.WIPE_CLOUD);
+            Assert.Contains("/CALNOREX /S4", File.ReadAllText(Path.Combine(_dir, "wipe.log")));
+            Assert.Equal("0", Reg(Consts.ValueNameLaseReturnCode));
+        }
+
+        [Fact]
+        public void UnlockKeyDriveForcesUnlockUntilItIsRemoved()
+        {
+            Policy(16, Unmatched, s => s.UnlockKey = "KEY-1");
+            Check();
+            Directory.CreateDirectory("Q:");
+            try
+            {
+                File.WriteAllText("Q:/unlock.txt", "WRONG");
+                TdpSvcUtils.CheckRemovableDrive('Q', ActionFactor.UNLOCKKEY);
+                AssertLock(HidLockState.LOCK, ActionFactor.GATEWAY);
+
+                File.WriteAllText("Q:/unlock.txt", "KEY-1\r\n");
+                TdpSvcUtils.CheckRemovableDrive('Q', ActionFactor.UNLOCKKEY);
+                AssertLock(HidLockState.UNLOCK, ActionFactor.UNLOCKKEY);
+                Check();
+                Assert.Equal(HidLockState.UNLOCK, TdpSvc.CurrentLockState);
+
+                // DBT_DEVICEREMOVECOMPLETE of the volume Q
+                Send(new HiddenForm(), 0x0219, 0x8004, Ints(20, 2, 0, 1 << ('Q' - 'A'), 0));
+                Assert.False(TdpSvc.ForceUnlock);
+                Assert.Equal("0", Reg(Consts.ValueNameForceUnlock));
+                Check();
+                AssertLock(HidLockState.LOCK, ActionFactor.GATEWAY);
+            }
+            finally
+            {
+                Directory.Delete("Q:", true);
+            }
+        }
+
+        [Fact]
+        public void OffHourUnlocksAndKeepsUnlocked()
+        {
+            Policy(16, Unmatched);
+            Check();
+            AssertLock(HidLockState.LOCK, ActionFactor.GATEWAY);
+
+            Policy(16, Unmatched, s =>
+            {
+                s.UseOffHour = true;
+                s.OffHour.Add(new Period { StartTime = DateTime.UtcNow.AddDays(-1), EndTime = DateTime.UtcNow.AddDays(1) });
+            });
+            Check();
+            AssertLock(HidLockState.UNLOCK, ActionFactor.OFFHOUR);
+            Assert.Equal("OFFHOUR", Reg(Consts.ValueNameForceUnlockFactor));
+            Check();
+            Assert.Equal(HidLockState.UNLOCK, TdpSvc.CurrentLockState);
+        }
+
+        [Fact]
+        public void PollingTimeoutInformsThenLocksThenErases()
+        {
+            Policy(512, "", s => { s.TimerLockHour = 1; s.TimerEraseHour = 1; });
+            var hoursAgo = DateTime.UtcNow.AddHours(-2).ToString("G", CultureInfo.InvariantCulture);
+            CommonUtils.SetRegistryValue(Consts.RegSubKeyTdp, Consts.ValueNameLastPolling, hoursAgo, RegistryValueKind.String);
+            Check(false);
+            Assert.True(TdpSvc.TimerLockInformed);
+            Assert.False(TdpSvc.TimerLocked);
+
+            TdpSvc.TimerLockInformedTimeUtc = DateTime.UtcNow.AddMinutes(-6);
+            Check(false);
+            AssertLock(HidLockState.LOCK, ActionFactor.TIMERLOCK);
+            Assert.False(TdpSvc.TimerErase);
+
+            CommonUtils.SetRegistryValue(Consts.RegSubKeyTdp, Consts.ValueNameTimerLockTime, hoursAgo, RegistryValueKind.String);
+            Check(false);
+            Assert.True(TdpSvc.TimerErase);
+
+            CommonUtils.SetRegistryValue(Consts.RegSubKeyTdp, Consts.ValueNameLastPolling,
+                DateTime.UtcNow.ToString("G", CultureInfo.InvariantCulture), RegistryValueKind.String);
+            Check(false);
+            Assert.False(TdpSvc.TimerLocked || TdpSvc.TimerErase || TdpSvc.TimerLockInformed);
+            Assert.Equal(Consts.DateTimeMin, Reg(Consts.ValueNameTimerLockTime));
+            Check(false);
+            AssertLock(HidLockState.UNLOCK, ActionFactor.RECOVERED);
+        }
+
+        [Fact]
+        public void WipeAfterLockIsDueOnlyAfterTheLockHours()
+        {
+            Policy(16, Unmatched, s => { s.EraseAfterLock = true; s.LockHoursToErase = 1; });
+            Check();
+            Check();
+            Assert.False(TdpSvc.FullWipeAfterLock);
+
+            CommonUtils.SetRegistryValue(Consts.RegSubKeyTdp, Consts.ValueNameLastHidLockTime,
+                DateTime.UtcNow.AddHours(-2).ToString("G", CultureInfo.InvariantCulture), RegistryValueKind.String);
+            Check();
+            Assert.True(TdpSvc.FullWipeAfterLock);
+        }
+
+        [Fact]
+        public void HiddenFormRelocksOnDeviceArrivalAndFollowsPower()
+        {
+            Policy(0);
+            var form = new HiddenForm();
+            var deviceInterface = Ints(1024, 5, 0);
+            SvcUtils.SetRegistry_Lock(HidLockState.LOCK, ActionFactor.UNLOCKKEY);
+            Send(form, 0x0219, 0x8000, deviceInterface);
+            Assert.Equal("0", ObToolsState);
+
+            SvcUtils.SetRegistry_Lock(HidLockState.LOCK, ActionFactor.GATEWAY);
+            Send(form, 0x0219, 0x8000, deviceInterface);
+            Assert.Equal("2", ObToolsState);
+            Assert.Equal(HidLockState.LOCK, TdpSvc.CurrentLockState);
+
+            TdpSvc.ProbationCount = 9;
+            TdpSvc.IsOutOfProbation = true;
+            Send(form, 0x0218, 0x0007, new byte[0]);
+            Assert.Equal(0, TdpSvc.ProbationCount);
+            Assert.False(TdpSvc.IsOutOfProbation);
+
+            var consoleDisplayState = new Guid("6FE69556-704A-47A0-8F24-C28D936FDA47").ToByteArray();
+            Send(form, 0x0218, 0x8013, consoleDisplayState.Concat(Ints(1)).Concat(new byte[] { 0 }).ToArray());
+            Assert.False(TdpSvc.IsDisplayOn);
+            Send(form, 0x0218, 0x8013, consoleDisplayState.Concat(Ints(1)).Concat(new byte[] { 2 }).ToArray());
+            Assert.True(TdpSvc.IsDisplayOn);
+        }
+    }
+}
