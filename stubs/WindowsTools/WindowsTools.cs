@@ -1,11 +1,15 @@
 /*
- * Stand-in for the Windows programs that MainService runs, copied under their names beside it (and
- * auditpol where the start command puts it); each copy acts by its own file name:
+ * Stand-in for the Windows programs that MainService runs, copied under their names where the start
+ * command puts them; each copy acts by its own file name:
  * - OBLock64.exe (the HID lock tool): "oblock" / "obunlock" record the state where MainService reads
  *   it, HKLM\SOFTWARE\CalnoRex\CalnoRexTools State = 2 (locked) / 1 (unlocked). No input is blocked.
  * - auditpol.exe: accepts the audit settings and changes nothing.
  * - uEFI Flash Erase Writer.exe (the wipe tool): erases nothing; it appends the time and its arguments
  *   to wipe.log in the folder named by TDP_DEVICES_DIR and succeeds.
+ * - shutdown.exe: shuts nothing down or restarts nothing; it appends the time and its arguments to
+ *   shutdown.log there and succeeds.
+ * - manage-bde.exe (BitLocker): "-forcerecovery <drive>" changes nothing; it appends the time and its
+ *   arguments to manage-bde.log there and succeeds. Other arguments fail.
  */
 using System;
 using System.IO;
@@ -26,12 +30,20 @@ static class WindowsTools
             }
             return 0;
         }
-        if (name.EndsWith("uEFI Flash Erase Writer"))
+        if (name.EndsWith("uEFI Flash Erase Writer")) return Record("wipe.log", args);
+        if (name.EndsWith("shutdown")) return Record("shutdown.log", args);
+        if (name.EndsWith("manage-bde"))
         {
-            var dir = Environment.GetEnvironmentVariable("TDP_DEVICES_DIR") ?? ".";
-            File.AppendAllText(Path.Combine(dir, "wipe.log"), DateTime.Now.ToString("s") + " " + string.Join(" ", args) + Environment.NewLine);
-            return 0;
+            if (args.Length != 2 || args[0] != "-forcerecovery") return 1;
+            return Record("manage-bde.log", args);
         }
+        return 0;
+    }
+
+    private static int Record(string log, string[] args)
+    {
+        var dir = Environment.GetEnvironmentVariable("TDP_DEVICES_DIR") ?? ".";
+        File.AppendAllText(Path.Combine(dir, log), DateTime.Now.ToString("s") + " " + string.Join(" ", args) + Environment.NewLine);
         return 0;
     }
 }
