@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -7,6 +8,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using CommonLib;
@@ -26,16 +28,23 @@ namespace TDPLib.Tests
         private const string Unmatched = "198.51.100.77";
         private readonly TdpSvc _svc = new TdpSvc();
         private readonly string _dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        private bool _started;
 
         public MainServiceTests()
         {
             Directory.CreateDirectory(_dir);
             Environment.SetEnvironmentVariable("TDP_DEVICES_DIR", _dir);
             Directory.CreateDirectory(Consts.LogPath);
+            File.Delete(Consts.LogPath + Consts.ActionLogFile);
             // Mono's program folder has no trailing separator: the tools go where the code then looks.
             foreach (var tool in new[] { "OBLock64.exe", "uEFI Flash Erase Writer.exe" })
                 if (!File.Exists(Consts.InstallDirectory + tool))
                     File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, tool), Consts.InstallDirectory + tool);
+            // and where the README's start command puts shutdown.exe, auditpol.exe and manage-bde.exe
+            Process.Start(new ProcessStartInfo("/bin/sh", @"-c ""cp auditpol.exe /auditpol.exe && mkdir -p /System32 '/System32\' && " +
+                @"install -m 755 manage-bde.exe /System32/ && install -m 755 manage-bde.exe '\System32\manage-bde.exe'""")
+                { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory }).WaitForExit();
+            Environment.SetEnvironmentVariable("SystemDrive", "C:");
             Registry.LocalMachine.DeleteSubKeyTree(Consts.RegSubKeyTdp, false);
             Registry.LocalMachine.DeleteSubKeyTree(Consts.RegKeyObTools, false);
             CommonUtils.SetRegistryValue(Consts.RegSubKeyTdp, Consts.ValueNameRegistered, "true", RegistryValueKind.String);
@@ -48,7 +57,28 @@ namespace TDPLib.Tests
 
         public void Dispose()
         {
+            if (_started) Call("OnStop");
             Directory.Delete(_dir, true);
+        }
+
+        // Starts the service as the service control manager does, without its timer's checks.
+        private void Start()
+        {
+            Call("OnStart", new object[] { new string[0] });
+            ((System.Timers.Timer)typeof(TdpSvc).GetField("_timer", Members).GetValue(_svc)).Enabled = false;
+            _started = true;
+        }
+
+        private void Record(string line) => File.AppendAllText(Path.Combine(_dir, "events.txt"), line + "\n");
+
+        private static string Logon(int id, int logonType) =>
+            "Security|" + id + "|2026-12-18T10:00:00Z|PC01|alice|PC01|" + logonType + @"|C:\Windows\System32\svchost.exe|0xc000006a|{0}";
+
+        // The file's text once it matches the pattern, or after five seconds.
+        private static string Wait(string path, string pattern)
+        {
+            for (var i = 0; i < 50 && !(File.Exists(path) && Regex.IsMatch(File.ReadAllText(path), pattern)); i++) Thread.Sleep(100);
+            return File.Exists(path) ? File.ReadAllText(path) : "";
         }
 
         private object Call(string name, params object[] args) =>
@@ -142,6 +172,47 @@ namespace TDPLib.Tests
             AssertLock(HidLockState.LOCK, ActionFactor.WIPE_CLOUD);
             Assert.Contains("/CALNOREX /S4", File.ReadAllText(Path.Combine(_dir, "wipe.log")));
             Assert.Equal("0", Reg(Consts.ValueNameLaseReturnCode));
+        }
+
+        [Fact]
+        public void LogonFailuresUpToPassMissShutDownAndALogonResetsTheCount()
+        {
+            Policy(128, "", s => s.PassMiss = 2);
+            Start();
+            Record(Logon(4625, 2));
+            Record(Logon(4624, 2));
+            Record(Logon(4625, 7));
+            Thread.Sleep(1500);
+            Assert.False(File.Exists(Path.Combine(_dir, "shutdown.log")));
+
+            Record(Logon(4625, 2));
+            Assert.Contains("/s /t 0", Wait(Path.Combine(_dir, "shutdown.log"), "/s /t 0"));
+            Assert.Contains("\"Factor\":\"Wrong Logon Password\"", File.ReadAllText(Consts.LogPath + Consts.ActionLogFile));
+        }
+
+        [Fact]
+        public void BiometricLogonUnlocksForAMomentAndLocksAgain()
+        {
+            Policy(16, Unmatched);
+            Start();
+            Check();
+            AssertLock(HidLockState.LOCK, ActionFactor.GATEWAY);
+
+            Record("Microsoft-Windows-Biometrics/Operational|1605");
+            Assert.Matches("Temporary Unlock.*\\n.*HID Lock.*Default Gateway", Wait(Consts.LogPath + Consts.ActionLogFile, "Temporary Unlock.*\\n.*HID Lock"));
+            AssertLock(HidLockState.LOCK, ActionFactor.GATEWAY);
+        }
+
+        [Fact]
+        public void BitLockerStatusRunsTheRecoveryToolAndRestarts()
+        {
+            File.WriteAllText(Path.Combine(_dir, "bitlocker.txt"), "C: 1");
+            Policy(0);
+            Start();
+            CommonUtils.SetRegistryValue(Consts.RegSubKeyTdp, Consts.ValueNameClientStatus, (int)AgentStatus.BITLOCKER, RegistryValueKind.DWord);
+            Assert.Contains("-forcerecovery C:", Wait(Path.Combine(_dir, "manage-bde.log"), "-forcerecovery"));
+            Assert.Contains("/r /t 0", Wait(Path.Combine(_dir, "shutdown.log"), "/r /t 0"));
+            Assert.Equal("0", Reg(Consts.ValueNameClientStatus));
         }
 
         [Fact]
