@@ -27,7 +27,7 @@ namespace TDPLib
                 DeviceModel = info.Model,
                 MobileEquipmentId = info.MobileEquipmentId,
                 FirmwareVer = info.FirmwareInformation,
-                DeviceStatus = info.DeviceStatus.ToString(),
+                DeviceStatus = info.NetworkDeviceStatus.ToString(),
                 SimIccId = info.SimIccId,
                 SubscribeId = info.SubscriberId,
                 TelephoneNumbers = info.TelephoneNumbers.ToList()

@@ -4,9 +4,10 @@
  * tester writes in the folder named by the environment variable TDP_DEVICES_DIR.
  *   ssids.txt     visible SSIDs, one a line (no file: no WiFi adapter)
  *   profiles.txt  saved WLAN profiles, one a line; TryDeleteAsync removes the line
- *   modem.txt     Key=Value lines: Manufacturer, Model, IMEI, Firmware, Status, ICCID, IMSI, Phone
- *                 (no file: no modem)
- * Every operation completes at once.
+ *   modem.txt     Key=Value lines: Manufacturer, Model, IMEI, Firmware, Status (a NetworkDeviceStatus
+ *                 name such as DeviceReady or SimNotInserted), ICCID, IMSI, Phone (no file: no modem)
+ * Every operation completes at once. Its types and members carry the Windows Runtime's names and types,
+ * and it is referenced on non-Windows builds only.
  */
 using System;
 using System.Collections.Generic;
@@ -17,15 +18,23 @@ namespace Windows.Foundation
 {
     public enum AsyncStatus { Started, Completed, Canceled, Error }
 
-    public class IAsyncAction
+    public interface IAsyncInfo
     {
-        public AsyncStatus Status { get; internal set; } = AsyncStatus.Completed;
+        AsyncStatus Status { get; }
     }
 
-    public class IAsyncOperation<T> : IAsyncAction
+    public interface IAsyncAction : IAsyncInfo { }
+
+    public interface IAsyncOperation<TResult> : IAsyncInfo
+    {
+        TResult GetResults();
+    }
+
+    internal class Completed<T> : IAsyncAction, IAsyncOperation<T>
     {
         private readonly T _result;
-        internal IAsyncOperation(T result) { _result = result; }
+        internal Completed(T result) { _result = result; }
+        public AsyncStatus Status => AsyncStatus.Completed;
         public T GetResults() => _result;
     }
 
@@ -43,21 +52,31 @@ namespace Windows.Foundation
 
 namespace Windows.Devices.Enumeration
 {
+    using System.Collections;
     using Windows.Foundation;
 
     public class DeviceInformation
     {
         public string Id { get; internal set; }
 
-        public static IAsyncOperation<IReadOnlyList<DeviceInformation>> FindAllAsync(string selector)
+        public static IAsyncOperation<DeviceInformationCollection> FindAllAsync(string selector)
         {
-            var found = new List<DeviceInformation>();
+            var found = new DeviceInformationCollection();
             if (selector == WiFi.WiFiAdapter.GetDeviceSelector() && DeviceFiles.Lines("ssids.txt") != null)
             {
-                found.Add(new DeviceInformation { Id = "wifi0" });
+                found.Items.Add(new DeviceInformation { Id = "wifi0" });
             }
-            return new IAsyncOperation<IReadOnlyList<DeviceInformation>>(found);
+            return new Completed<DeviceInformationCollection>(found);
         }
+    }
+
+    public sealed class DeviceInformationCollection : IReadOnlyList<DeviceInformation>
+    {
+        internal readonly List<DeviceInformation> Items = new List<DeviceInformation>();
+        public int Count => Items.Count;
+        public DeviceInformation this[int index] => Items[index];
+        public IEnumerator<DeviceInformation> GetEnumerator() => Items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }
 
@@ -81,13 +100,13 @@ namespace Windows.Devices.WiFi
 
         public static string GetDeviceSelector() => "WiFiAdapter";
 
-        public static IAsyncOperation<WiFiAdapter> FromIdAsync(string id) => new IAsyncOperation<WiFiAdapter>(new WiFiAdapter());
+        public static IAsyncOperation<WiFiAdapter> FromIdAsync(string id) => new Completed<WiFiAdapter>(new WiFiAdapter());
 
         public IAsyncAction ScanAsync()
         {
             var ssids = DeviceFiles.Lines("ssids.txt") ?? new List<string>();
             NetworkReport = new WiFiNetworkReport { AvailableNetworks = ssids.Select(s => new WiFiAvailableNetwork { Ssid = s }).ToList() };
-            return new IAsyncAction();
+            return new Completed<object>(null);
         }
     }
 }
@@ -109,7 +128,7 @@ namespace Windows.Networking.Connectivity
             var profiles = DeviceFiles.Lines("profiles.txt") ?? new List<string>();
             var removed = profiles.Remove(ProfileName);
             DeviceFiles.Write("profiles.txt", profiles);
-            return new IAsyncOperation<ConnectionProfileDeleteStatus>(removed ? ConnectionProfileDeleteStatus.Success : ConnectionProfileDeleteStatus.UnknownError);
+            return new Completed<ConnectionProfileDeleteStatus>(removed ? ConnectionProfileDeleteStatus.Success : ConnectionProfileDeleteStatus.UnknownError);
         }
     }
 
@@ -124,6 +143,11 @@ namespace Windows.Networking.NetworkOperators
 {
     using Windows.Foundation;
 
+    public enum NetworkDeviceStatus
+    {
+        DeviceNotReady, DeviceReady, SimNotInserted, BadSim, DeviceHardwareFailure, AccountNotActivated, DeviceLocked, DeviceBlocked
+    }
+
     public class MobileBroadbandDeviceInformation
     {
         internal Dictionary<string, string> Values;
@@ -133,7 +157,8 @@ namespace Windows.Networking.NetworkOperators
         public string Model => Get("Model");
         public string MobileEquipmentId => Get("IMEI");
         public string FirmwareInformation => Get("Firmware");
-        public string DeviceStatus => Get("Status");
+        public NetworkDeviceStatus NetworkDeviceStatus =>
+            Enum.TryParse(Get("Status"), out NetworkDeviceStatus status) ? status : NetworkDeviceStatus.DeviceNotReady;
         public string SimIccId => Get("ICCID");
         public string SubscriberId => Get("IMSI");
         public IReadOnlyList<string> TelephoneNumbers => Get("Phone").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
