@@ -207,13 +207,18 @@ namespace TDPLib
             return SendSystemInformation(tdpModule, primaryServer, useSsl, proxy, encryptDebugLog) == HttpStatusCode.OK ? 0 : 5;
         }
 
-        // The proxy that the registry's ProxyType names (0 none, 1 the OS's, 2 ProxyServer:ProxyPort).
+        // The proxy that the registry's ProxyType names (0 none, 1 the OS's as the registration tool saved
+        // it for the signed-in user, 2 ProxyServer:ProxyPort).
         public static ProxySetting ProxyOfRegistry()
         {
             switch ((ProxyType)int.Parse(CommonUtils.GetRegistryValue(Consts.RegSubKeyTdp, Consts.ValueNameProxyType, 1).ToString()))
             {
                 case ProxyType.OsSetting:
-                    return GetOsProxySetting();
+                    if (!File.Exists(Consts.ProgramDataPath + Consts.OsProxyFile)) return Consts.NoProxy;
+                    using (var reader = new StreamReader(Consts.ProgramDataPath + Consts.OsProxyFile))
+                    {
+                        return (ProxySetting)new XmlSerializer(typeof(ProxySetting)).Deserialize(reader);
+                    }
                 case ProxyType.UseSpecific:
                     return new ProxySetting
                     {
