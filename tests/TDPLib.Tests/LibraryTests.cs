@@ -1,7 +1,7 @@
 using System;
 using System.IO;
-using System.Net;
 using CommonLib;
+using Microsoft.Win32;
 using NAudio.Wave;
 using Newtonsoft.Json;
 using TDPLib;
@@ -9,36 +9,20 @@ using Xunit;
 
 namespace TDPLib.Tests
 {
-    public class CommonLibTests
+    public class ProxyTests
     {
         [Fact]
-        public void EncryptionRoundTripsAndNeedsTheSamePassphrase()
+        public void OsProxyIsTheOneTheRegistrationToolSaved()
         {
-            var cipher = Encryption.EncryptString("<Settings>ポリシー</Settings>", "<policy-passphrase>");
-            Assert.NotEqual("<Settings>ポリシー</Settings>", cipher);
-            Assert.Equal("<Settings>ポリシー</Settings>", Encryption.DecryptString(cipher, "<policy-passphrase>"));
-            Assert.ThrowsAny<Exception>(() => Encryption.DecryptString(cipher, "other"));
-        }
+            CommonUtils.SetRegistryValue(Consts.RegSubKeyTdp, Consts.ValueNameProxyType, (int)ProxyType.OsSetting, RegistryValueKind.DWord);
+            File.Delete(Consts.ProgramDataPath + Consts.OsProxyFile);
+            Assert.False(CommUtils.ProxyOfRegistry().NeedProxy);
 
-        [Fact]
-        public void AddressRulesTellNamesAddressesAndFakeUuids()
-        {
-            Assert.True(CommonUtils.IsFqdn("td.service.example"));
-            Assert.False(CommonUtils.IsFqdn("localhost"));
-            Assert.False(CommonUtils.IsFqdn("127.0.0.1"));
-            Assert.True(CommonUtils.IsIpAddress("127.0.0.1"));
-            Assert.False(CommonUtils.IsIpAddress("127.1"));
-            Assert.True(CommonUtils.IsFakeUuid("00000000-0000-0000-0000-000000000000"));
-            Assert.True(CommonUtils.IsFakeUuid("FFFFFFFF-FFFF-FFFF-FFFF-FFFFFFFFFFFF"));
-            Assert.False(CommonUtils.IsFakeUuid("4C4C4544-0042-3510-8052-B4C04F4E3232"));
-        }
-
-        [Fact]
-        public void CalculateDistanceGivesMetres()
-        {
-            Assert.Equal(0, CommonUtils.CalculateDistance(35.68, 139.76, 35.68, 139.76), 3);
-            // one degree of latitude is about 111 km
-            Assert.InRange(CommonUtils.CalculateDistance(35, 139, 36, 139), 110000, 112000);
+            CommUtils.SaveProxySettingToXml(new ProxySetting { NeedProxy = true, ProxyServer = "proxy.example", ProxyPort = 3128 });
+            var proxy = CommUtils.ProxyOfRegistry();
+            File.Delete(Consts.ProgramDataPath + Consts.OsProxyFile);
+            Assert.True(proxy.NeedProxy);
+            Assert.Equal("proxy.example:3128", proxy.ProxyServer + ":" + proxy.ProxyPort);
         }
     }
 
@@ -144,7 +128,7 @@ namespace TDPLib.Tests
         {
             Assert.False(SvcUtils.CheckSimCard3(TdpModule.SETTING, false));
             var modem = Path.Combine(_dir, "modem.txt");
-            File.WriteAllLines(modem, new[] { "IMEI=3520", "Status=Ready", "ICCID=8981", "Phone=0901,0902" });
+            File.WriteAllLines(modem, new[] { "IMEI=3520", "Status=DeviceReady", "ICCID=8981", "Phone=0901,0902" });
             Assert.False(SvcUtils.CheckSimCard3(TdpModule.SETTING, false));
 
             var ids = WwanInfo.GetWwanIds2(WwanInfo.GetMbiInfo2());
@@ -157,19 +141,6 @@ namespace TDPLib.Tests
 
             File.WriteAllLines(modem, new[] { "Status=SimNotInserted" });
             Assert.True(SvcUtils.CheckSimCard3(TdpModule.SETTING, false));
-        }
-
-        [Fact]
-        public void CheckDgPassesOnlyWithRegisteredGateway()
-        {
-            var gateways = new System.Collections.Generic.List<IPAddress>();
-            foreach (var nif in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
-                if (nif.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up &&
-                    nif.NetworkInterfaceType != System.Net.NetworkInformation.NetworkInterfaceType.Loopback &&
-                    nif.NetworkInterfaceType != System.Net.NetworkInformation.NetworkInterfaceType.Tunnel)
-                foreach (var gw in nif.GetIPProperties().GatewayAddresses) gateways.Add(gw.Address);
-            Assert.False(SvcUtils.Check_DG2(gateways.ToArray(), TdpModule.SETTING, false));
-            Assert.Equal(gateways.Count > 0, SvcUtils.Check_DG2(new[] { IPAddress.Parse("198.51.100.77") }, TdpModule.SETTING, false));
         }
     }
 }

@@ -151,6 +151,21 @@ namespace TDPLib.Tests
         }
 
         [Fact]
+        public void LeavingTheGeofenceLocksAndComingBackUnlocks()
+        {
+            var location = Path.Combine(_dir, "location.txt");
+            File.WriteAllText(location, "36.0,139.0,10");
+            Policy(32, "", s => s.GeoFence.Add(new Location { Latitude = 35.0, Longitude = 139.0, Radius = 1 }));
+            Check();
+            AssertLock(HidLockState.LOCK, ActionFactor.LOCATION);
+
+            File.WriteAllText(location, "35.005,139.0,10");
+            Thread.Sleep(1500);
+            Check();
+            AssertLock(HidLockState.UNLOCK, ActionFactor.RECOVERED);
+        }
+
+        [Fact]
         public void RemoteLockAndUnlockFollowClientStatus()
         {
             Policy(0);

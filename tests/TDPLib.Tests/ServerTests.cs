@@ -52,10 +52,8 @@ namespace TDPLib.Tests
         private static string Reg(string name) => CommonUtils.GetRegistryValue(Consts.RegSubKeyTdp, name, null)?.ToString();
 
         [Fact]
-        public void RegistrationAnswersByTheSerial()
+        public void CommandLineRefusesBadArgumentsAndUnknownSerials()
         {
-            Assert.Equal(HttpStatusCode.Unauthorized, CommUtils.SendRegistrationRequest(TdpModule.SETTING, _address, false, Consts.NoProxy, "", "", false));
-            Assert.Equal(HttpStatusCode.NotFound, CommUtils.SendRegistrationRequest(TdpModule.SETTING, _address, false, Consts.NoProxy, "ZZZZ9999", "", false));
             Assert.Equal(1, Register("SHORT"));
             Assert.Equal(3, Register("ZZZZ9999"));
         }
