@@ -214,8 +214,9 @@ namespace TDPLib
             switch ((ProxyType)int.Parse(CommonUtils.GetRegistryValue(Consts.RegSubKeyTdp, Consts.ValueNameProxyType, 1).ToString()))
             {
                 case ProxyType.OsSetting:
-                    if (!File.Exists(Consts.ProgramDataPath + Consts.OsProxyFile)) return Consts.NoProxy;
-                    using (var reader = new StreamReader(Consts.ProgramDataPath + Consts.OsProxyFile))
+                    var savedProxy = Consts.ProgramDataPath + Consts.OsProxyFile;
+                    if (!File.Exists(savedProxy)) return Consts.NoProxy;
+                    using (var reader = new StreamReader(savedProxy))
                     {
                         return (ProxySetting)new XmlSerializer(typeof(ProxySetting)).Deserialize(reader);
                     }

@@ -108,9 +108,9 @@ namespace System.Diagnostics.Eventing.Reader
                     if (stream.Length < _offset) _offset = 0;
                     stream.Seek(_offset, SeekOrigin.Begin);
                     var text = new StreamReader(stream, Encoding.UTF8).ReadToEnd();
-                    var end = text.LastIndexOf('\n') + 1;
-                    _offset += Encoding.UTF8.GetByteCount(text.Substring(0, end));
-                    lines.AddRange(text.Substring(0, end).Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0));
+                    var whole = text.Substring(0, text.LastIndexOf('\n') + 1);
+                    _offset += Encoding.UTF8.GetByteCount(whole);
+                    lines.AddRange(whole.Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0));
                 }
             }
             foreach (var fields in lines.Select(l => l.Split('|')))

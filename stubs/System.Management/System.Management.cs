@@ -247,7 +247,7 @@ namespace System.Management
             ulong size = 0;
             foreach (var file in Directory.GetFiles(folder))
             {
-                symlink(file, Path.Combine(Directory.GetCurrentDirectory(), drive + @"\" + Path.GetFileName(file)));
+                symlink(file, folder + @"\" + Path.GetFileName(file));
                 size += (ulong)new FileInfo(file).Length;
             }
             return size;
