@@ -286,6 +286,9 @@ namespace MainService
                     switch ((DbtDevtyp)dbh.dbch_DeviceType) {
                         case DbtDevtyp.DbtDevtypDeviceinterface: // interface device is attached.
                             Utils.Verbose("HandleDeviceChangeMessage: Interface Device is attached.", TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
+                            // The arrival's time is taken before the wait, so that arrivals queued
+                            // behind this one fall inside the duplicate window.
+                            DateTime now = DateTime.Now;
                             // Waits one second before reading the lock status; this runs on the UI
                             // thread, so no other message is processed meanwhile.
                             Thread.Sleep(1000);
@@ -299,7 +302,6 @@ namespace MainService
                                 Utils.Verbose("HandleDeviceChangeMessage: Not locked.", TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
                                 return;
                             }
-                            DateTime now = DateTime.Now;
                             // Duration makes the gap absolute, so a clock step backwards also
                             // counts. If the last accepted arrival was at 5.4 s and this one is at
                             // 6.2 s, the gap is 0.8 s and the message is dropped without updating
@@ -309,7 +311,7 @@ namespace MainService
                                 Utils.Verbose("HandleDeviceChangeMessage: Received duplicated message.", TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
                                 return;
                             }
-                            _lastReceivedMessage = now;
+                            _lastReceivedMessage = DateTime.Now;
                             // The same LParam is read again as the full interface struct; its
                             // fields are used only for logging.
                             var devBroadcastDeviceinterface = (DevBroadcastDeviceinterface)Marshal.PtrToStructure(m.LParam, typeof(DevBroadcastDeviceinterface));
@@ -455,7 +457,7 @@ namespace MainService
                 var guid = strs[2];
                 var regPath = @"SYSTEM\CurrentControlSet\Enum\" + deviceInstanceId + @"\" + pidvid + @"\" + guid;
                 // A missing key gives null, and the method falls through to the empty string.
-                var deviceManagerKey = Registry.LocalMachine.OpenSubKey(regPath);
+                using var deviceManagerKey = Registry.LocalMachine.OpenSubKey(regPath);
                 if (deviceManagerKey != null) {
                     var friendlyNameObj = deviceManagerKey.GetValue("FriendlyName");
                     if (friendlyNameObj != null) {

@@ -86,6 +86,8 @@ namespace MainService
         private const string SubKey = "SOFTWARE\\CalnoRex\\TDP";
 
         private int _fullWipeCount;
+        // Held while a timer tick or a ClientStatus change is handled, so that no two run (and wipe) at once.
+        private readonly object _statusLock = new object();
         private readonly TimeSpan _timerLockInformedSpan = TimeSpan.FromMinutes(5);
         private DateTime _lastReceivedBiometrics = DateTime.MinValue;
 
@@ -204,7 +206,7 @@ namespace MainService
 
             try
             {
-                Registry.LocalMachine.OpenSubKey("Software\\CalnoRex\\TrustDelete")?.Close();
+                Registry.LocalMachine.OpenSubKey("Software\\CalnoRex\\TrustDelete").Close();
             }
             catch (NullReferenceException)
             {
@@ -355,7 +357,7 @@ namespace MainService
                                              @"AND KeyPath = 'SOFTWARE\\CalnoRex\\TDP' " +
                                               "AND ValueName='ClientStatus'");
                 _watcher2 = new ManagementEventWatcher(query2);
-                _watcher2.EventArrived += _watcher2_EventArrived;
+                _watcher2.EventArrived += (sender, e) => { lock (_statusLock) _watcher2_EventArrived(sender, e); };
                 _watcher2.Start();
             }
             catch (ManagementException ex)
@@ -825,6 +827,20 @@ namespace MainService
         }
 
 
+        // A tick that comes while the last tick or a ClientStatus change is still handled is skipped.
+        private void Timer_ElapsedExclusive(object sender, ElapsedEventArgs e)
+        {
+            if (!Monitor.TryEnter(_statusLock)) return;
+            try
+            {
+                Timer_Elapsed(sender, e);
+            }
+            finally
+            {
+                Monitor.Exit(_statusLock);
+            }
+        }
+
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
             Utils.Verbose("timer_Elapsed: Started timer processing", ModuleName, EncryptDebugLog);
@@ -1201,7 +1217,7 @@ namespace MainService
                     if (_checkPolling && t != ExecuteTiming.Now)
                     {
                         var lastPolledTimeUtc = DateTime.Parse(CommonUtils
-                            .GetRegistryValue(SubKey, "LastPollTime", DateTime.UtcNow.ToString("G", CultureInfo.InvariantCulture)).ToString());
+                            .GetRegistryValue(SubKey, "LastPollTime", DateTime.UtcNow.ToString("G", CultureInfo.InvariantCulture)).ToString(), CultureInfo.InvariantCulture);
                         
                         Utils.Verbose("CheckStatus: lastPolledTimeUtc=" + lastPolledTimeUtc + " (local:" + lastPolledTimeUtc.ToLocalTime() + ")", 
                             ModuleName, EncryptDebugLog);
@@ -1209,7 +1225,7 @@ namespace MainService
                             ModuleName, EncryptDebugLog);
 
                         TimerLockTimeUtc = 
-                            DateTime.Parse(CommonUtils.GetRegistryValue(SubKey, "TimerLockTime", Consts.DateTimeMin).ToString());
+                            DateTime.Parse(CommonUtils.GetRegistryValue(SubKey, "TimerLockTime", Consts.DateTimeMin).ToString(), CultureInfo.InvariantCulture);
 
                         Utils.Verbose("CheckStatus: _timerLockInformedTimeUtc=" + TimerLockInformedTimeUtc + " (local:" 
                             + TimerLockInformedTimeUtc.ToLocalTime() + ")", ModuleName, EncryptDebugLog);
@@ -1281,7 +1297,7 @@ namespace MainService
         {
             var needWipe = false;
             var lastHidLockTimeReg = DateTime.Parse(CommonUtils
-                .GetRegistryValue(SubKey, "LastHIDLockTime", Consts.DateTimeMin).ToString());//Utc
+                .GetRegistryValue(SubKey, "LastHIDLockTime", Consts.DateTimeMin).ToString(), CultureInfo.InvariantCulture);//Utc
 
             Utils.Verbose("CheckWipeAfterLock: CurrentLockState=" + CurrentLockState + ", ReceivedRemoteLock=" + ReceivedRemoteLock +
                 ", lastHidLockTime(local)=" + lastHidLockTimeReg.ToLocalTime() + ", Now(local)=" + DateTime.Now,
@@ -1300,6 +1316,7 @@ namespace MainService
         private void EnableGeoFence()
         {
             Utils.Verbose("EnableGeoFence: Enabling GeoFence.", ModuleName, EncryptDebugLog);
+            DisableGeoFence();
             _geoWatcher = new GeoCoordinateWatcher(GeoPositionAccuracy.High)
             {
                 MovementThreshold = 3
@@ -1716,7 +1733,7 @@ namespace MainService
             if (_checkSsid)
             {
                 Utils.Verbose("LoadSettings: checkSsid is Enabled", ModuleName, EncryptDebugLog);
-                _lastSsidConfirmedUtc = DateTime.Parse(CommonUtils.GetRegistryValue(SubKey, "LastCheckTime", Consts.DateTimeMin).ToString());
+                _lastSsidConfirmedUtc = DateTime.Parse(CommonUtils.GetRegistryValue(SubKey, "LastCheckTime", Consts.DateTimeMin).ToString(), CultureInfo.InvariantCulture);
                 if (_lastSsidConfirmedUtc == DateTime.MinValue)
                 {
                     _lastSsidConfirmedUtc = DateTime.UtcNow;
@@ -1793,7 +1810,7 @@ namespace MainService
             // _timer
             // 
             this._timer.Interval = 7000D;
-            this._timer.Elapsed += new ElapsedEventHandler(this.Timer_Elapsed);
+            this._timer.Elapsed += new ElapsedEventHandler(this.Timer_ElapsedExclusive);
             // 
             // TdpSvc
             // 

@@ -154,7 +154,9 @@ namespace TDPLib.Tests
         public void LeavingTheGeofenceLocksAndComingBackUnlocks()
         {
             var location = Path.Combine(_dir, "location.txt");
+            foreach (var log in Directory.GetFiles(Consts.LogPath, "Location_*.csv")) File.Delete(log);
             File.WriteAllText(location, "36.0,139.0,10");
+            Policy(32, "", s => s.GeoFence.Add(new Location { Latitude = 35.0, Longitude = 139.0, Radius = 1 }));
             Policy(32, "", s => s.GeoFence.Add(new Location { Latitude = 35.0, Longitude = 139.0, Radius = 1 }));
             Check();
             AssertLock(HidLockState.LOCK, ActionFactor.LOCATION);
@@ -163,6 +165,8 @@ namespace TDPLib.Tests
             Thread.Sleep(1500);
             Check();
             AssertLock(HidLockState.UNLOCK, ActionFactor.RECOVERED);
+            Assert.Single(File.ReadAllLines(Directory.GetFiles(Consts.LogPath, "Location_*.csv").Single()), l => l.Contains(",35.005,"));
+            Call("DisableGeoFence");
         }
 
         [Fact]
@@ -187,6 +191,24 @@ namespace TDPLib.Tests
             AssertLock(HidLockState.LOCK, ActionFactor.WIPE_CLOUD);
             Assert.Contains("/CALNOREX /S4", File.ReadAllText(Path.Combine(_dir, "wipe.log")));
             Assert.Equal("0", Reg(Consts.ValueNameLaseReturnCode));
+        }
+
+        [Fact]
+        public void RemoteWipeRunsOnceWhileItsWaitLasts()
+        {
+            Policy(0);
+            CommonUtils.SetRegistryValue(Consts.RegSubKeyTdp, "EncryptDebugLog", "false", RegistryValueKind.String);
+            Start();
+            var timer = (System.Timers.Timer)typeof(TdpSvc).GetField("_timer", Members).GetValue(_svc);
+            CommonUtils.SetRegistryValue(Consts.RegSubKeyTdp, Consts.ValueNameClientStatus, (int)AgentStatus.REMOTE_WIPE, RegistryValueKind.DWord);
+            Wait(Path.Combine(_dir, "wipe.log"), "S4");
+            timer.Interval = 200;
+            timer.Enabled = true;
+            Thread.Sleep(3000);
+            timer.Enabled = false;
+            Assert.Single(File.ReadAllLines(Path.Combine(_dir, "wipe.log")));
+            // the wipe's wait ends before the next test
+            lock (typeof(TdpSvc).GetField("_statusLock", Members).GetValue(_svc)) { }
         }
 
         [Fact]
@@ -223,7 +245,10 @@ namespace TDPLib.Tests
         {
             File.WriteAllText(Path.Combine(_dir, "bitlocker.txt"), "C: 1");
             Policy(0);
+            // the first start writes the preset key
+            Registry.LocalMachine.DeleteSubKeyTree(@"Software\CalnoRex\TrustDelete", false);
             Start();
+            Assert.NotNull(Registry.LocalMachine.OpenSubKey(@"Software\CalnoRex\TrustDelete")?.GetValue("____01"));
             CommonUtils.SetRegistryValue(Consts.RegSubKeyTdp, Consts.ValueNameClientStatus, (int)AgentStatus.BITLOCKER, RegistryValueKind.DWord);
             Assert.Contains("-forcerecovery C:", Wait(Path.Combine(_dir, "manage-bde.log"), "-forcerecovery"));
             Assert.Contains("/r /t 0", Wait(Path.Combine(_dir, "shutdown.log"), "/r /t 0"));
@@ -283,6 +308,21 @@ namespace TDPLib.Tests
         [Fact]
         public void PollingTimeoutInformsThenLocksThenErases()
         {
+            // the stored times are read alike under a culture that puts the day first
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-GB");
+            try
+            {
+                PollingTimeout();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        private void PollingTimeout()
+        {
             Policy(512, "", s => { s.TimerLockHour = 1; s.TimerEraseHour = 1; });
             var hoursAgo = DateTime.UtcNow.AddHours(-2).ToString("G", CultureInfo.InvariantCulture);
             CommonUtils.SetRegistryValue(Consts.RegSubKeyTdp, Consts.ValueNameLastPolling, hoursAgo, RegistryValueKind.String);
@@ -333,6 +373,7 @@ namespace TDPLib.Tests
             Assert.Equal("0", ObToolsState);
 
             SvcUtils.SetRegistry_Lock(HidLockState.LOCK, ActionFactor.GATEWAY);
+            Thread.Sleep(1000);
             Send(form, 0x0219, 0x8000, deviceInterface);
             Assert.Equal("2", ObToolsState);
             Assert.Equal(HidLockState.LOCK, TdpSvc.CurrentLockState);
