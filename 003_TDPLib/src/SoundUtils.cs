@@ -10,6 +10,7 @@ namespace TDPLib
         static private MMDeviceEnumerator _devEnum;
         static private MMDevice _defaultDevice;
         static private WaveOut _waveOut;
+        static private WaveFileReader _waveReader;
 
         private struct AudioSettings
         {
@@ -25,9 +26,11 @@ namespace TDPLib
 
             try
             {
+                _devEnum?.Dispose();
                 _devEnum = new MMDeviceEnumerator();
                 if (_devEnum.HasDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia))
                 {
+                    _defaultDevice?.Dispose();
                     if (_waveOut == null)
                     {
                         Utils.Verbose("StartAlarm: _waveOut is null. Now create a new object.", tdpModule, encryptDebugLog);
@@ -45,10 +48,12 @@ namespace TDPLib
                         Utils.Verbose($"StartAlarm: Mute:{_lastState.Mute} VolumeLevel:{_lastState.MasterVolumeLevel}", tdpModule, encryptDebugLog);
 
                         // 波形出力ストリームを開き、音声ファイルを再生する
-                        var loopStream = new LoopStream(new WaveFileReader(Resources._01) { Position = 0 });
-                        _waveOut = new WaveOut();
-                        _waveOut.Init(loopStream);
-                        _waveOut.Play();
+                        _waveReader = new WaveFileReader(Resources._01) { Position = 0 };
+                        var loopStream = new LoopStream(_waveReader);
+                        var waveOut = new WaveOut();
+                        waveOut.Init(loopStream);
+                        waveOut.Play();
+                        _waveOut = waveOut;
 
                         Utils.Verbose("StartAlarm: Alarm started.", tdpModule, encryptDebugLog);
                     }
@@ -78,25 +83,28 @@ namespace TDPLib
         {
             if (_waveOut != null)
             {
+                _devEnum?.Dispose();
                 _devEnum = new MMDeviceEnumerator();
                 if (_devEnum.HasDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia))
                 {
                     // 音量を設定を戻す
+                    _defaultDevice?.Dispose();
                     _defaultDevice = _devEnum.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
                     Utils.Verbose($"StopAlarm: DefaultAudioEndpoint is {_defaultDevice.FriendlyName}, state is {_defaultDevice.State}", tdpModule, encryptDebugLog);
                     _defaultDevice.AudioEndpointVolume.MasterVolumeLevel = _lastState.MasterVolumeLevel;
                     _defaultDevice.AudioEndpointVolume.Mute = _lastState.Mute;
-
-                    // 再生を終了する
-                    _waveOut.Stop();
-                    _waveOut.Dispose();
-                    _waveOut = null;
-                    Utils.Verbose("StopAlarm: Alarm stopped.", tdpModule, encryptDebugLog);
                 }
                 else
                 {
                     Utils.Verbose("StopAlarm: No Audio Endpoint is found.", tdpModule, encryptDebugLog);
                 }
+
+                // 再生を終了する
+                _waveOut.Stop();
+                _waveOut.Dispose();
+                _waveOut = null;
+                _waveReader.Dispose();
+                Utils.Verbose("StopAlarm: Alarm stopped.", tdpModule, encryptDebugLog);
             }
             else
             {

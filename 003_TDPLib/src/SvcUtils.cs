@@ -303,7 +303,7 @@ namespace TDPLib
         // Get current Location using Windows API
         public static CurrentLocation GetCurrentLocation(TdpModule tdpModule, bool encryptDebugLog)
         {
-            GeoCoordinateWatcher watcher = new GeoCoordinateWatcher(GeoPositionAccuracy.High);
+            using GeoCoordinateWatcher watcher = new GeoCoordinateWatcher(GeoPositionAccuracy.High);
 
             // Using this can avoid InvalidOperationException occurring.
             watcher.TryStart(false, TimeSpan.FromMilliseconds(1000));

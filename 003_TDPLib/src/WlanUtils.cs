@@ -40,6 +40,12 @@ namespace TDPLib
                     var scanResult = result2.ScanAsync();
                     while(scanResult.Status != Windows.Foundation.AsyncStatus.Completed)
                     {
+                        if (scanResult.Status == Windows.Foundation.AsyncStatus.Error)
+                        {
+                            Utils.Verbose("GetSsids: The scan failed. Maybe location service is disabled.", tdModule, encryptLog);
+                            ssidList.Add("ERROR");
+                            return ssidList;
+                        }
                         Thread.Sleep(100);
                     }
 
@@ -84,9 +90,15 @@ namespace TDPLib
                 {
                     case WifiCheckType.Any:
                         var del1 = profile.TryDeleteAsync();
-                        while (del1.Status != Windows.Foundation.AsyncStatus.Completed)
+                        while (del1.Status == Windows.Foundation.AsyncStatus.Started)
                         {
                             Thread.Sleep(100);
+                        }
+
+                        if (del1.Status != Windows.Foundation.AsyncStatus.Completed || del1.GetResults() != ConnectionProfileDeleteStatus.Success)
+                        {
+                            Utils.Verbose($"RemoveRegisteredProfiles: Could not remove profile ({profile.ProfileName})", tdpModule, encryptLog);
+                            break;
                         }
 
                         profileList.Add(profile.ProfileName);
@@ -117,9 +129,15 @@ namespace TDPLib
                         if (isMatched) continue;
 
                         var del2 = profile.TryDeleteAsync();
-                        while (del2.Status != Windows.Foundation.AsyncStatus.Completed)
+                        while (del2.Status == Windows.Foundation.AsyncStatus.Started)
                         {
                             Thread.Sleep(100);
+                        }
+
+                        if (del2.Status != Windows.Foundation.AsyncStatus.Completed || del2.GetResults() != ConnectionProfileDeleteStatus.Success)
+                        {
+                            Utils.Verbose($"RemoveRegisteredProfiles: Could not remove profile ({profile.ProfileName})", tdpModule, encryptLog);
+                            break;
                         }
 
                         profileList.Add(profile.ProfileName);

@@ -3,10 +3,14 @@
  * the mobile broadband modem). It plays the devices: their state comes from plain files that a
  * tester writes in the folder named by the environment variable TDP_DEVICES_DIR.
  *   ssids.txt     visible SSIDs, one a line (no file: no WiFi adapter)
+ *   scan-error.txt  while it exists, a WiFi scan ends in Error (as when access is denied or the
+ *                 location service is off)
  *   profiles.txt  saved WLAN profiles, one a line; TryDeleteAsync removes the line
+ *   locked-profiles.txt  profiles of profiles.txt that can't be deleted (CanDelete false, TryDeleteAsync
+ *                 DeniedBySystem)
  *   modem.txt     Key=Value lines: Manufacturer, Model, IMEI, Firmware, Status (a NetworkDeviceStatus
  *                 name such as DeviceReady or SimNotInserted), ICCID, IMSI, Phone (no file: no modem)
- * Every operation completes at once. Its types and members carry the Windows Runtime's names and types,
+ * Every operation ends at once. Its types and members carry the Windows Runtime's names and types,
  * and it is referenced on non-Windows builds only.
  */
 using System;
@@ -33,8 +37,8 @@ namespace Windows.Foundation
     internal class Completed<T> : IAsyncAction, IAsyncOperation<T>
     {
         private readonly T _result;
-        internal Completed(T result) { _result = result; }
-        public AsyncStatus Status => AsyncStatus.Completed;
+        internal Completed(T result, AsyncStatus status = AsyncStatus.Completed) { _result = result; Status = status; }
+        public AsyncStatus Status { get; }
         public T GetResults() => _result;
     }
 
@@ -105,6 +109,7 @@ namespace Windows.Devices.WiFi
         public IAsyncAction ScanAsync()
         {
             var ssids = DeviceFiles.Lines("ssids.txt") ?? new List<string>();
+            if (DeviceFiles.Lines("scan-error.txt") != null) return new Completed<object>(null, AsyncStatus.Error);
             NetworkReport = new WiFiNetworkReport { AvailableNetworks = ssids.Select(s => new WiFiAvailableNetwork { Ssid = s }).ToList() };
             return new Completed<object>(null);
         }
@@ -121,10 +126,11 @@ namespace Windows.Networking.Connectivity
     {
         public string ProfileName { get; internal set; }
         public bool IsWlanConnectionProfile => true;
-        public bool CanDelete => true;
+        public bool CanDelete => !(DeviceFiles.Lines("locked-profiles.txt") ?? new List<string>()).Contains(ProfileName);
 
         public IAsyncOperation<ConnectionProfileDeleteStatus> TryDeleteAsync()
         {
+            if (!CanDelete) return new Completed<ConnectionProfileDeleteStatus>(ConnectionProfileDeleteStatus.DeniedBySystem);
             var profiles = DeviceFiles.Lines("profiles.txt") ?? new List<string>();
             var removed = profiles.Remove(ProfileName);
             DeviceFiles.Write("profiles.txt", profiles);

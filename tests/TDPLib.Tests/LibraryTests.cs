@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using CommonLib;
 using Microsoft.Win32;
 using NAudio.Wave;
@@ -103,24 +104,31 @@ namespace TDPLib.Tests
         }
 
         [Fact]
-        public void CheckSsidKeepsLastStateWithoutAdapter()
+        public void CheckSsidKeepsLastStateWithoutAdapterOrScan()
         {
             Assert.True(CheckSsid(new[] { "Home" }, true, DateTime.MinValue, 0));
             Assert.False(CheckSsid(new[] { "Home" }, false, DateTime.MinValue, 0));
+
+            File.WriteAllLines(Path.Combine(_dir, "ssids.txt"), new[] { "Cafe" });
+            File.WriteAllText(Path.Combine(_dir, "scan-error.txt"), "denied");
+            var check = Task.Run(() => CheckSsid(new[] { "Home" }, false, DateTime.MinValue, 0));
+            Assert.True(check.Wait(5000));
+            Assert.False(check.Result);
         }
 
         [Fact]
         public void RemoveRegisteredProfilesRemovesAnyOrUnregistered()
         {
             var profiles = Path.Combine(_dir, "profiles.txt");
-            File.WriteAllLines(profiles, new[] { "Office-5G", "Cafe", "Home" });
+            File.WriteAllLines(profiles, new[] { "Office-5G", "Cafe", "Home", "Corp" });
+            File.WriteAllLines(Path.Combine(_dir, "locked-profiles.txt"), new[] { "Corp" });
             var removed = WlanUtils.RemoveRegisteredProfiles(WifiCheckType.Registered, new[] { "Office*", "Home" }, TdpModule.SETTING, false);
             Assert.Equal(new[] { "Cafe" }, removed);
-            Assert.Equal(new[] { "Office-5G", "Home" }, File.ReadAllLines(profiles));
+            Assert.Equal(new[] { "Office-5G", "Home", "Corp" }, File.ReadAllLines(profiles));
 
             removed = WlanUtils.RemoveRegisteredProfiles(WifiCheckType.Any, new string[0], TdpModule.SETTING, false);
             Assert.Equal(new[] { "Office-5G", "Home" }, removed);
-            Assert.Empty(File.ReadAllLines(profiles));
+            Assert.Equal(new[] { "Corp" }, File.ReadAllLines(profiles));
         }
 
         [Fact]
