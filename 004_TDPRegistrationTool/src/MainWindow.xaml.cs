@@ -90,8 +90,8 @@ namespace TDPRegistrationTool
             Background = new SolidColorBrush(Color.FromArgb(255, 208, 220, 192));
             Icon = BitmapFrame.Create(new Uri(@"pack://application:,,,/Resources/TDprimeI3_icon.ico", UriKind.RelativeOrAbsolute));
 
-            _lastPollTimeUtc = DateTime.Parse(CommonUtils.GetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "LastPollTime", Consts.DateTimeMin).ToString());
-            _policyCreationTimeUtc = DateTime.Parse(CommonUtils.GetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "DataCreationTime", Consts.DateTimeMin).ToString());
+            _lastPollTimeUtc = DateTime.Parse(CommonUtils.GetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "LastPollTime", Consts.DateTimeMin).ToString(), CultureInfo.InvariantCulture);
+            _policyCreationTimeUtc = DateTime.Parse(CommonUtils.GetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "DataCreationTime", Consts.DateTimeMin).ToString(), CultureInfo.InvariantCulture);
             _policyId = CommonUtils.GetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "PolicyId", string.Empty).ToString();
             _pollingInterval = int.Parse(CommonUtils.GetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "Polling", 9999).ToString());
             _useSsl = bool.Parse(CommonUtils.GetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "UseSSL", true).ToString());
@@ -380,11 +380,11 @@ namespace TDPRegistrationTool
                 {
                     //全ての処理が終了したら実行されるコード
                     //「処理完了」ウィンドウを閉じる
-                    if (Utils.RestartServices(TdpModule.TDPReg, _encryptDebugLog))
+                    if (_success && Utils.RestartServices(TdpModule.TDPReg, _encryptDebugLog))
                     {
                         UpdateServiceStatus();
                     }
-                    else
+                    else if (_success)
                     {
                         MessageBox.Show("登録は完了しましたが、サービスの再起動に失敗しました。", Properties.Resources.INFORMATION, MessageBoxButton.OK, MessageBoxImage.Error);
                     }
@@ -476,7 +476,7 @@ namespace TDPRegistrationTool
         {
             var lastAgentStatus = (AgentStatus)CommonUtils.GetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ClientStatus", 0);
             Utils.Verbose("BtnManualPoll_Click: lastAgentStatus=" + lastAgentStatus, TdpModule.TDPReg, _encryptDebugLog);
-            var lastDataCreationUtc = DateTime.Parse(CommonUtils.GetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "DataCreationTime", Consts.DateTimeMin).ToString());
+            var lastDataCreationUtc = DateTime.Parse(CommonUtils.GetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "DataCreationTime", Consts.DateTimeMin).ToString(), CultureInfo.InvariantCulture);
             var lastPolicyId = CommonUtils.GetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "PolicyId", string.Empty).ToString();
 
             if (!CommonUtils.IsNetworkConnected())
@@ -639,7 +639,7 @@ namespace TDPRegistrationTool
         {
             try
             {
-                var mainSvcCtrl = new ServiceController("TDPSvc", ".");
+                using var mainSvcCtrl = new ServiceController("TDPSvc", ".");
                 switch (mainSvcCtrl.Status)
                 {
                     case ServiceControllerStatus.Running:
@@ -669,7 +669,7 @@ namespace TDPRegistrationTool
 
             try
             {
-                var commSvcCtrl = new ServiceController("TDPCommSvc", ".");
+                using var commSvcCtrl = new ServiceController("TDPCommSvc", ".");
                 switch (commSvcCtrl.Status)
                 {
                     case ServiceControllerStatus.Running:
