@@ -1336,6 +1336,7 @@ namespace MainService
             {
                 _geoWatcher.Stop();
                 _geoWatcher.Dispose();
+                _geoWatcher = null;
             }
             Utils.Verbose("DisableGeoFence: Removed event handler for geolocation", ModuleName, EncryptDebugLog);
         }
@@ -1569,6 +1570,7 @@ namespace MainService
 
             if (TimedForceUnlock)
             {
+                ForceUnlock = true;
                 TdpSvcUtils.ResetTimerLockErase();
             }
         }
@@ -1713,7 +1715,7 @@ namespace MainService
                 {
                     Utils.Verbose("LoadSettings: Obj.Ssid=" + Obj.Ssid, ModuleName, EncryptDebugLog);
                     var parsedSsid = Obj.Ssid.Split(_delimiterChars, StringSplitOptions.RemoveEmptyEntries);
-                    _registeredSsids = new string[parsedSsid.Length];
+                    _registeredSsids = new string[Math.Min(parsedSsid.Length, 10)];
                     var cnt = parsedSsid.Length;
                     if (cnt > 10)
                         cnt = 10;

@@ -3,7 +3,8 @@
  * non-Windows builds, where Mono loads it in place of the framework's. The position is what a tester
  * writes to location.txt in the folder named by TDP_DEVICES_DIR, as "latitude,longitude,accuracy"
  * (accuracy in metres); without that file the watcher has no data. A started watcher rereads the
- * file every second and raises PositionChanged when it changes.
+ * file every second and raises PositionChanged when it changes. A disposed watcher can't be started
+ * or stopped.
  */
 using System.IO;
 using System.Globalization;
@@ -62,6 +63,7 @@ namespace System.Device.Location
     {
         private Timer _timer;
         private string _lastText;
+        private bool _disposed;
 
         public GeoCoordinateWatcher(GeoPositionAccuracy desiredAccuracy)
         {
@@ -80,6 +82,7 @@ namespace System.Device.Location
 
         public void Start()
         {
+            if (_disposed) throw new ObjectDisposedException(nameof(GeoCoordinateWatcher));
             Read();
             _timer ??= new Timer(_ => Read(), null, 1000, 1000);
         }
@@ -92,11 +95,16 @@ namespace System.Device.Location
 
         public void Stop()
         {
+            if (_disposed) throw new ObjectDisposedException(nameof(GeoCoordinateWatcher));
             _timer?.Dispose();
             _timer = null;
         }
 
-        public void Dispose() => Stop();
+        public void Dispose()
+        {
+            if (!_disposed) Stop();
+            _disposed = true;
+        }
 
         private void Read()
         {

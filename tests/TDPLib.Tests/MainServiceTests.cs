@@ -166,7 +166,20 @@ namespace TDPLib.Tests
             Check();
             AssertLock(HidLockState.UNLOCK, ActionFactor.RECOVERED);
             Assert.Single(File.ReadAllLines(Directory.GetFiles(Consts.LogPath, "Location_*.csv").Single()), l => l.Contains(",35.005,"));
-            Call("DisableGeoFence");
+
+            // the check turned off, by this policy and the next
+            Policy(0);
+            Policy(0);
+        }
+
+        [Fact]
+        public void SsidPolicyKeepsItsFirstTenNames()
+        {
+            File.WriteAllLines(Path.Combine(_dir, "ssids.txt"), new[] { "Cafe", "Home" });
+            Policy(2, "", s => s.Ssid = "Home," + string.Join(",", Enumerable.Range(2, 10).Select(i => "Net" + i)));
+            Check();
+            Assert.False(TdpSvc.LockSsid);
+            Assert.NotEqual(HidLockState.LOCK, TdpSvc.CurrentLockState);
         }
 
         [Fact]
@@ -301,6 +314,12 @@ namespace TDPLib.Tests
             Check();
             AssertLock(HidLockState.UNLOCK, ActionFactor.OFFHOUR);
             Assert.Equal("OFFHOUR", Reg(Consts.ValueNameForceUnlockFactor));
+            Check();
+            Assert.Equal(HidLockState.UNLOCK, TdpSvc.CurrentLockState);
+
+            // a drive on the unlock key's letter taken out within the off hours
+            TdpSvc.UnlockKeyDrive = 'E';
+            Send(new HiddenForm(), 0x0219, 0x8004, Ints(20, 2, 0, 1 << ('E' - 'A'), 0));
             Check();
             Assert.Equal(HidLockState.UNLOCK, TdpSvc.CurrentLockState);
         }
