@@ -72,6 +72,7 @@ namespace TDPRegistrationTool
             if (!isAdmin)
             {
                 MessageBox.Show("このプログラムは管理者権限で起動させる必要があります。", "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                App.ReturnCode = 6;
                 this.Close();
                 return;
             }
@@ -492,6 +493,12 @@ namespace TDPRegistrationTool
             if (string.IsNullOrEmpty(uuid))
             {
                 MessageBox.Show("このシステムからUUIDという固有の番号が取得できなかったため、サーバーへの接続が出来ません。" + Environment.NewLine + "WMIプロバイダーが動作中であるかご確認下さい。", "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+
+            if (RbtnUseSpecific.IsChecked == true && (!Int32.TryParse(TboxProxyPort.Text, out var port) || port < 0 || port > 65535))
+            {
+                MessageBox.Show("プロキシ サーバーのポート番号が不正です。", Properties.Resources.ERROR, MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
