@@ -108,8 +108,8 @@ namespace Windows.Devices.WiFi
 
         public IAsyncAction ScanAsync()
         {
-            var ssids = DeviceFiles.Lines("ssids.txt") ?? new List<string>();
             if (DeviceFiles.Lines("scan-error.txt") != null) return new Completed<object>(null, AsyncStatus.Error);
+            var ssids = DeviceFiles.Lines("ssids.txt") ?? new List<string>();
             NetworkReport = new WiFiNetworkReport { AvailableNetworks = ssids.Select(s => new WiFiAvailableNetwork { Ssid = s }).ToList() };
             return new Completed<object>(null);
         }
