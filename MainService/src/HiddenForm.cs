@@ -338,7 +338,7 @@ namespace MainService
                             // TdpSvc.
                             if (!TdpSvc.TimedForceUnlock) {
                                 SvcUtils.HidReLock(TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
-                                if (TdpSvc.Obj.UseSoundAlarm) {
+                                if (TdpSvc.Policy.UseSoundAlarm) {
                                     SoundUtils.StartAlarm(TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
                                 }
                                 TdpSvc.CurrentLockState = HidLockState.LOCK;
@@ -379,13 +379,13 @@ namespace MainService
                     // LParam is read as a volume struct whatever the removed device is; a
                     // non-volume header yields '\0'. Removing a key that is not in _drives does
                     // nothing.
-                    var driveLetterUnused = GetDriveLetterFromDeviceVolume(ref m);
-                    _drives.TryGetValue(driveLetterUnused, out var driveInfoUnused);                    
-                    _drives.Remove(driveLetterUnused);
-                    Utils.Verbose("HandleDeviceChangeMessage: Device removed : " + driveLetterUnused, TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
+                    var removedDriveLetter = GetDriveLetterFromDeviceVolume(ref m);
+                    _drives.TryGetValue(removedDriveLetter, out var driveInfoUnused);                    
+                    _drives.Remove(removedDriveLetter);
+                    Utils.Verbose("HandleDeviceChangeMessage: Device removed : " + removedDriveLetter, TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
                     // When the removed letter is the unlock-key drive, force unlock is cleared in
                     // memory and in the registry, and the factor becomes NOMEDIA.
-                    if (TdpSvc.UnlockKeyDrive == driveLetterUnused) {
+                    if (TdpSvc.UnlockKeyDrive == removedDriveLetter) {
                         TdpSvc.ForceUnlockFactor = ActionFactor.NOMEDIA;
                         TdpSvc.ForceUnlock = false;
                         SvcUtils.ResetRegForceUnlock();
@@ -507,7 +507,7 @@ namespace MainService
         private void HiddenForm_Load(object sender, EventArgs e)
         {
             RegisterNotification(_hidGuid);
-            RegisterNotification2();
+            RegisterVolumeNotification();
         }
 
         /// <summary>
@@ -540,7 +540,7 @@ namespace MainService
         /// Same pattern as RegisterNotification, but with a volume filter; the handle that
         /// registration returns is discarded.
         /// </summary>
-        private void RegisterNotification2()
+        private void RegisterVolumeNotification()
         {
             var deviceInterface = new DevBroadcastVolume
             {
@@ -681,7 +681,7 @@ namespace MainService
         }
 
         /// <summary>
-        /// Volume broadcast layout; RegisterNotification2 fills it as a filter, and
+        /// Volume broadcast layout; RegisterVolumeNotification fills it as a filter, and
         /// GetDriveLetterFromDeviceVolume reads it from LParam.
         /// </summary>
         private struct DevBroadcastVolume

@@ -41,10 +41,10 @@ namespace MainService
                                               ,0x6D,0x11,0xA8,0x30,0xAF,0x3D,0x99,0xE0,0x70,0x48,0x44,0x9D,0x36,0xF8,0x84,0xB1,0xBC,0xC0,0x62,0xC1,0xCE,0x9B,0xE3,0x4F,0x4A
                                               ,0x11,0x4F,0xF4,0x17,0x02,0x54,0x32,0x59,0x82,0x1A,0x2E,0x05,0x0C,0xEE,0xD6,0x8D
         };
-        private EventLogQuery _eLogQuery;
-        private EventLogQuery _eLogQuery2;
-        private EventLogWatcher _eLogWatcher;
-        private EventLogWatcher _eLogWatcher2;
+        private EventLogQuery _securityLogQuery;
+        private EventLogQuery _biometricsLogQuery;
+        private EventLogWatcher _securityLogWatcher;
+        private EventLogWatcher _biometricsLogWatcher;
         private int _pwFailureCount = 0;
         private readonly char[] _delimiterChars = { ',' };
         internal static bool LockConnection;
@@ -65,7 +65,7 @@ namespace MainService
 
         private DateTime _lastSsidConfirmedUtc = DateTime.MinValue;
 
-        internal static Settings Obj;
+        internal static Settings Policy;
         private GeoCoordinateWatcher _geoWatcher;
         private bool _checkSsid;
         private bool _checkConnection;
@@ -101,7 +101,7 @@ namespace MainService
         public static DateTime TimerLockTimeUtc = DateTime.MinValue;
         public static DateTime TimerLockInformedTimeUtc = DateTime.MinValue;
 
-        private ManagementEventWatcher _watcher, _watcher2, _watcher3, _watcherRemovable;
+        private ManagementEventWatcher _forceUnlockWatcher, _clientStatusWatcher, _policyDataWatcher, _watcherRemovable;
 
         public static bool EncryptDebugLog = true;
 
@@ -199,7 +199,7 @@ namespace MainService
 
             if (!CommonUtils.FileExists(Consts.OblockFullPath))
             {
-                TdpSvcUtils.AddEventLog2("OBTools is not installed.", EventLogEntryType.Error);
+                TdpSvcUtils.AddWindowsEventLog("OBTools is not installed.", EventLogEntryType.Error);
             }
 
             Utils.Verbose("OnStart: OBLock : " + Consts.OblockFullPath, ModuleName, EncryptDebugLog);
@@ -222,7 +222,7 @@ namespace MainService
             SvcUtils.ResetRegForceUnlock();
             SvcUtils.CleanupLocationLogs(ModuleName, EncryptDebugLog);
 
-            Obj = new Settings() { GeoFence = new List<Location>(), OffHour = new List<Period>() };
+            Policy = new Settings() { GeoFence = new List<Location>(), OffHour = new List<Period>() };
 
             LoadSettings();
             try
@@ -237,7 +237,7 @@ namespace MainService
                     Utils.Verbose("OnStart: HIDロック中", ModuleName, EncryptDebugLog);
                     Utils.Verbose("OnStart: Factor=" + factor, ModuleName, EncryptDebugLog);
                     TdpSvcUtils.HidLock(factor);
-                    if (Obj.UseSoundAlarm)
+                    if (Policy.UseSoundAlarm)
                     {
                         SoundUtils.StartAlarm(ModuleName, EncryptDebugLog);
                     }
@@ -319,17 +319,17 @@ namespace MainService
                 "Event/EventData/Data[@Name='SubStatus']", "Event/EventData/Data[@Name='LogonGuid']" };
             _eLogPropertyContext = new EventLogPropertySelector(logPropertyNames);
 
-            _eLogQuery = new EventLogQuery("Security", PathType.LogName);
-            _eLogWatcher = new EventLogWatcher(_eLogQuery);
-            _eLogWatcher.EventRecordWritten += ELogWatcher_EventRecordWritten;
-            _eLogWatcher.Enabled = true;
+            _securityLogQuery = new EventLogQuery("Security", PathType.LogName);
+            _securityLogWatcher = new EventLogWatcher(_securityLogQuery);
+            _securityLogWatcher.EventRecordWritten += SecurityLogWatcher_EventRecordWritten;
+            _securityLogWatcher.Enabled = true;
 
             Utils.Verbose("OnStart: Registered a handler of event-log monitoring", ModuleName, EncryptDebugLog);
 
-            _eLogQuery2 = new EventLogQuery("Microsoft-Windows-Biometrics/Operational", PathType.LogName);
-            _eLogWatcher2 = new EventLogWatcher(_eLogQuery2);
-            _eLogWatcher2.EventRecordWritten += ELogWatcher2_EventRecordWritten;
-            _eLogWatcher2.Enabled = true;
+            _biometricsLogQuery = new EventLogQuery("Microsoft-Windows-Biometrics/Operational", PathType.LogName);
+            _biometricsLogWatcher = new EventLogWatcher(_biometricsLogQuery);
+            _biometricsLogWatcher.EventRecordWritten += BiometricsLogWatcher_EventRecordWritten;
+            _biometricsLogWatcher.Enabled = true;
 
             Utils.Verbose("OnStart: Registered a handler of event-log monitoring (Biometrics)", ModuleName, EncryptDebugLog);
 
@@ -339,9 +339,9 @@ namespace MainService
                                               "Hive = 'HKEY_LOCAL_MACHINE' " +
                                              @"AND KeyPath = 'SOFTWARE\\CalnoRex\\TDP' " +
                                               "AND ValueName='ForceUnlock'");
-                _watcher = new ManagementEventWatcher(query);
-                _watcher.EventArrived += HandleRegEvent;
-                _watcher.Start();
+                _forceUnlockWatcher = new ManagementEventWatcher(query);
+                _forceUnlockWatcher.EventArrived += HandleRegEvent;
+                _forceUnlockWatcher.Start();
             }
             catch (ManagementException ex)
             {
@@ -352,13 +352,13 @@ namespace MainService
 
             try
             {
-                var query2 = new WqlEventQuery("SELECT * FROM RegistryValueChangeEvent WHERE " +
+                var query = new WqlEventQuery("SELECT * FROM RegistryValueChangeEvent WHERE " +
                                               "Hive = 'HKEY_LOCAL_MACHINE' " +
                                              @"AND KeyPath = 'SOFTWARE\\CalnoRex\\TDP' " +
                                               "AND ValueName='ClientStatus'");
-                _watcher2 = new ManagementEventWatcher(query2);
-                _watcher2.EventArrived += (sender, e) => { lock (_statusLock) _watcher2_EventArrived(sender, e); };
-                _watcher2.Start();
+                _clientStatusWatcher = new ManagementEventWatcher(query);
+                _clientStatusWatcher.EventArrived += (sender, e) => { lock (_statusLock) ClientStatusWatcher_EventArrived(sender, e); };
+                _clientStatusWatcher.Start();
             }
             catch (ManagementException ex)
             {
@@ -369,13 +369,13 @@ namespace MainService
 
             try
             {
-                var query3 = new WqlEventQuery("SELECT * FROM RegistryValueChangeEvent WHERE " +
+                var query = new WqlEventQuery("SELECT * FROM RegistryValueChangeEvent WHERE " +
                                               "Hive = 'HKEY_LOCAL_MACHINE' " +
                                              @"AND KeyPath = 'SOFTWARE\\CalnoRex\\TDP' " +
                                               "AND ValueName='PolicyData'");
-                _watcher3 = new ManagementEventWatcher(query3);
-                _watcher3.EventArrived += _watcher3_EventArrived;
-                _watcher3.Start();
+                _policyDataWatcher = new ManagementEventWatcher(query);
+                _policyDataWatcher.EventArrived += PolicyDataWatcher_EventArrived;
+                _policyDataWatcher.Start();
             }
             catch (ManagementException ex)
             {
@@ -388,21 +388,21 @@ namespace MainService
             {
                 ReceivedRemoteWipe = true;
                 TdpSvcUtils.HidLock(ActionFactor.WIPE_CLOUD);
-                if (Obj.UseSoundAlarm)
+                if (Policy.UseSoundAlarm)
                 {
                     SoundUtils.StartAlarm(ModuleName, EncryptDebugLog);
                 }
 
                 TdpSvcUtils.AddEventLog(TdpActionsType.REMOTEWIPE, ActionFactor.WIPE_CLOUD);
 
-                var returnCode = SvcUtils.ExecuteFullWipe(Obj.EraseType, ModuleName, EncryptDebugLog);
+                var returnCode = SvcUtils.ExecuteFullWipe(Policy.EraseType, ModuleName, EncryptDebugLog);
                 Utils.Verbose("OnStart: returnCode=" + returnCode, ModuleName, EncryptDebugLog);
 
                 if (_fullWipeCount < MaxWipeCount)
                 {
                     CommonUtils.SetRegistryValue(SubKey, "LastReturnCode", returnCode, RegistryValueKind.DWord);
 
-                    TdpSvcUtils.AddEventLog2("ReturnCode=" + returnCode, EventLogEntryType.Error);
+                    TdpSvcUtils.AddWindowsEventLog("ReturnCode=" + returnCode, EventLogEntryType.Error);
                 }
                 _fullWipeCount++;
             }
@@ -446,7 +446,7 @@ namespace MainService
         {
             Utils.Verbose("HandleRegEvent: RegistryValueChangeEvent event occurred.", ModuleName, EncryptDebugLog);
 
-            var ren = 0xFF;
+            var forceUnlockValue = 0xFF;
             var factor = "";
 
             try
@@ -455,12 +455,12 @@ namespace MainService
                 {
                     if (registryKey != null)
                     {
-                        ren = int.Parse(registryKey.GetValue("ForceUnlock").ToString());
+                        forceUnlockValue = int.Parse(registryKey.GetValue("ForceUnlock").ToString());
                         factor = registryKey.GetValue("ForceUnlockFactor").ToString();
                     }
                 }
 
-                Utils.Verbose("HandleRegEvent: Got ForceUnlock/ForceUnlockFactor from registry.  ForceUnlock=" + ren + " ForceUnlockFactor=" + factor,
+                Utils.Verbose("HandleRegEvent: Got ForceUnlock/ForceUnlockFactor from registry.  ForceUnlock=" + forceUnlockValue + " ForceUnlockFactor=" + factor,
                     ModuleName, EncryptDebugLog);
             }
             catch (NullReferenceException ex)
@@ -472,7 +472,7 @@ namespace MainService
                 Utils.Verbose("HandleRegEvent: Exception on reading registry " + ex.Message, ModuleName, EncryptDebugLog);
             }
 
-            switch (ren)
+            switch (forceUnlockValue)
             {
                 case 0: //disabled
                     if (ForceUnlock == false)
@@ -521,9 +521,9 @@ namespace MainService
             Utils.Verbose("HandleRegEvent: Now, ForceUnlock=" + ForceUnlock + " ForceUnlockFactor=" + ForceUnlockFactor, ModuleName, EncryptDebugLog);
         }
 
-        private void _watcher2_EventArrived(object sender, EventArrivedEventArgs e)
+        private void ClientStatusWatcher_EventArrived(object sender, EventArrivedEventArgs e)
         {
-            Utils.Verbose("_watcher2_EventArrived: RegistryValueChangeEvent event occurred.", ModuleName, EncryptDebugLog);
+            Utils.Verbose("ClientStatusWatcher_EventArrived: RegistryValueChangeEvent event occurred.", ModuleName, EncryptDebugLog);
 
             var intAgentStatus = int.Parse(CommonUtils.GetRegistryValue(SubKey, "ClientStatus", 0).ToString());
             var remoteStatus = Enum.IsDefined(typeof(AgentStatus), intAgentStatus) ? (AgentStatus)intAgentStatus : AgentStatus.NORMAL;
@@ -534,7 +534,7 @@ namespace MainService
 
                     if (ReceivedRemoteLock)
                     {
-                        Utils.Verbose("_watcher2_EventArrived: Detected AgentStatus=Normal", ModuleName, EncryptDebugLog);
+                        Utils.Verbose("ClientStatusWatcher_EventArrived: Detected AgentStatus=Normal", ModuleName, EncryptDebugLog);
                         ReceivedRemoteLock = false;
                         TdpSvcUtils.HidUnlock(ActionFactor.REMOTEUNLOCK_CLOUD);
                         SoundUtils.StopAlarm(ModuleName, EncryptDebugLog);
@@ -544,7 +544,7 @@ namespace MainService
                 case AgentStatus.REGISTERED:
                     break;
                 case AgentStatus.REMOVED:
-                    Utils.Verbose("_watcher2_EventArrived: Detected AgentStatus=Removed", ModuleName, EncryptDebugLog);
+                    Utils.Verbose("ClientStatusWatcher_EventArrived: Detected AgentStatus=Removed", ModuleName, EncryptDebugLog);
                     if (ReceivedRemoteLock)
                     {
                         ReceivedRemoteLock = false;
@@ -563,35 +563,35 @@ namespace MainService
                     if(ReceivedRemoteLock)
                         break;
 
-                    Utils.Verbose("_watcher2_EventArrived: Detected AgentStatus=RemoteLock", ModuleName, EncryptDebugLog);
+                    Utils.Verbose("ClientStatusWatcher_EventArrived: Detected AgentStatus=RemoteLock", ModuleName, EncryptDebugLog);
                     ReceivedRemoteLock = true;
                     TdpSvcUtils.HidLock(ActionFactor.REMOTELOCK_CLOUD);
-                    if (Obj.UseSoundAlarm)
+                    if (Policy.UseSoundAlarm)
                     {
                         SoundUtils.StartAlarm(ModuleName, EncryptDebugLog);
                     }
                     break;
                 case AgentStatus.REMOTE_WIPE:
 
-                    Utils.Verbose("_watcher2_EventArrived: Detected AgentStatus=RemoteWipe", ModuleName, EncryptDebugLog);
+                    Utils.Verbose("ClientStatusWatcher_EventArrived: Detected AgentStatus=RemoteWipe", ModuleName, EncryptDebugLog);
                     ReceivedRemoteWipe = true;
                     TdpSvcUtils.HidLock(ActionFactor.WIPE_CLOUD);
-                    if (Obj.UseSoundAlarm)
+                    if (Policy.UseSoundAlarm)
                     {
                         SoundUtils.StartAlarm(ModuleName, EncryptDebugLog);
                     }
 
                     TdpSvcUtils.AddEventLog(TdpActionsType.REMOTEWIPE, ActionFactor.WIPE_CLOUD);
                     
-                    var returnCode = SvcUtils.ExecuteFullWipe(Obj.EraseType, ModuleName, EncryptDebugLog);
-                    Utils.Verbose("_watcher2_EventArrived: returnCode=" + returnCode, ModuleName, EncryptDebugLog);
+                    var returnCode = SvcUtils.ExecuteFullWipe(Policy.EraseType, ModuleName, EncryptDebugLog);
+                    Utils.Verbose("ClientStatusWatcher_EventArrived: returnCode=" + returnCode, ModuleName, EncryptDebugLog);
 
                     if (_fullWipeCount >= MaxWipeCount)
                         break;
 
                     CommonUtils.SetRegistryValue(SubKey, "LastReturnCode", returnCode, RegistryValueKind.DWord);
 
-                    TdpSvcUtils.AddEventLog2("ReturnCode=" + returnCode, EventLogEntryType.Error);
+                    TdpSvcUtils.AddWindowsEventLog("ReturnCode=" + returnCode, EventLogEntryType.Error);
 
                     if (returnCode == 98) //Can't wipe drive because TPM unlock is failed.
                         break;
@@ -608,10 +608,10 @@ namespace MainService
                     break;
                 case AgentStatus.BITLOCKER:
 
-                    Utils.Verbose("_watcher2_EventArrived: Detected AgentStatus=BitLockerLock", ModuleName, EncryptDebugLog);
+                    Utils.Verbose("ClientStatusWatcher_EventArrived: Detected AgentStatus=BitLockerLock", ModuleName, EncryptDebugLog);
 
                     var returnCode2 = SvcUtils.BitLockerForceRecovery(ModuleName, EncryptDebugLog);
-                    Utils.Verbose("_watcher2_EventArrived: returnCode2=" + returnCode2, ModuleName, EncryptDebugLog);
+                    Utils.Verbose("ClientStatusWatcher_EventArrived: returnCode2=" + returnCode2, ModuleName, EncryptDebugLog);
 
                     TdpSvcUtils.AddEventLog(TdpActionsType.REMOTELOCK, ActionFactor.BITLOCKERLOCK, "ReturnCode=" + returnCode2);
                     if (returnCode2 != 0)
@@ -619,8 +619,8 @@ namespace MainService
                         break;
                     }
 
-                    Utils.Verbose("_watcher2_EventArrived: Succeeded to remove bitlocker key", ModuleName, EncryptDebugLog);
-                    _watcher2.Stop();
+                    Utils.Verbose("ClientStatusWatcher_EventArrived: Succeeded to remove bitlocker key", ModuleName, EncryptDebugLog);
+                    _clientStatusWatcher.Stop();
                     CommonUtils.SetRegistryValue(SubKey, "ClientStatus", 0, RegistryValueKind.DWord);
                     CommonUtils.SystemRestart();
 
@@ -631,9 +631,9 @@ namespace MainService
             }
         }
 
-        private void _watcher3_EventArrived(object sender, EventArrivedEventArgs e)
+        private void PolicyDataWatcher_EventArrived(object sender, EventArrivedEventArgs e)
         {
-            Utils.Verbose("watcher3_EventArrived:", ModuleName, EncryptDebugLog);
+            Utils.Verbose("PolicyDataWatcher_EventArrived:", ModuleName, EncryptDebugLog);
             LoadSettings();
 
         }
@@ -647,7 +647,7 @@ namespace MainService
             Application.Run(_form);
         }
 
-        private void ELogWatcher_EventRecordWritten(object sender, EventRecordWrittenEventArgs e)
+        private void SecurityLogWatcher_EventRecordWritten(object sender, EventRecordWrittenEventArgs e)
         {
             // Make sure there was no error reading the event.
             if (e.EventRecord != null)
@@ -675,7 +675,7 @@ namespace MainService
                                     return;
                                 }
 
-                                Utils.Verbose("_eLogWatcher_EventRecordWritten: Detected Logon Success", ModuleName, EncryptDebugLog);
+                                Utils.Verbose("SecurityLogWatcher_EventRecordWritten: Detected Logon Success", ModuleName, EncryptDebugLog);
                                 if (_checkPass)
                                 {
                                     _pwFailureCount = 0;
@@ -685,7 +685,7 @@ namespace MainService
                             }
                         case 4625:
                         {
-                            Utils.Verbose("_eLogWatcher_EventRecordWritten: Detected Logon Failure", ModuleName, EncryptDebugLog);
+                            Utils.Verbose("SecurityLogWatcher_EventRecordWritten: Detected Logon Failure", ModuleName, EncryptDebugLog);
 
                             if (!_checkPass || TimedForceUnlock)
                                 break;
@@ -699,10 +699,10 @@ namespace MainService
                             {
                                 _pwFailureCount++;
 
-                                Utils.Verbose("_eLogWatcher_EventRecordWritten: Detected Password Failure. Count=" + _pwFailureCount, 
+                                Utils.Verbose("SecurityLogWatcher_EventRecordWritten: Detected Password Failure. Count=" + _pwFailureCount, 
                                     ModuleName, EncryptDebugLog);
 
-                                if (_pwFailureCount >= Obj.PassMiss)
+                                if (_pwFailureCount >= Policy.PassMiss)
                                 {
                                     TdpSvcUtils.AddEventLog(TdpActionsType.PASSWORD, ActionFactor.PASSWORD);
                                     CommonUtils.SystemShutdown();
@@ -715,26 +715,26 @@ namespace MainService
                 }
                 catch (NullReferenceException ex)
                 {
-                    Utils.Verbose("_eLogWatcher_EventRecordWritten: Null Reference Exception : " + ex.Message, ModuleName, EncryptDebugLog);
-                    Utils.Verbose("_eLogWatcher_EventRecordWritten: Source : " + ex.Source, ModuleName, EncryptDebugLog);
-                    Utils.Verbose("_eLogWatcher_EventRecordWritten: Data" + ex.Data, ModuleName, EncryptDebugLog);
+                    Utils.Verbose("SecurityLogWatcher_EventRecordWritten: Null Reference Exception : " + ex.Message, ModuleName, EncryptDebugLog);
+                    Utils.Verbose("SecurityLogWatcher_EventRecordWritten: Source : " + ex.Source, ModuleName, EncryptDebugLog);
+                    Utils.Verbose("SecurityLogWatcher_EventRecordWritten: Data" + ex.Data, ModuleName, EncryptDebugLog);
                 }
                 catch (Exception ex)
                 {
-                    Utils.Verbose("_eLogWatcher_EventRecordWritten: Exception : " + ex.Message, ModuleName, EncryptDebugLog);
+                    Utils.Verbose("SecurityLogWatcher_EventRecordWritten: Exception : " + ex.Message, ModuleName, EncryptDebugLog);
                 }
             }
             else
             {
-                Utils.Verbose("_eLogWatcher_EventRecordWritten: The event instance was null.", ModuleName, EncryptDebugLog);
+                Utils.Verbose("SecurityLogWatcher_EventRecordWritten: The event instance was null.", ModuleName, EncryptDebugLog);
             }
         }
 
-        private void ELogWatcher2_EventRecordWritten(object sender, EventRecordWrittenEventArgs e)
+        private void BiometricsLogWatcher_EventRecordWritten(object sender, EventRecordWrittenEventArgs e)
         {
             if (e.EventRecord == null)
             {
-                Utils.Verbose("ELogWatcher2_EventRecordWritten: The event instance was null.", ModuleName, EncryptDebugLog);
+                Utils.Verbose("BiometricsLogWatcher_EventRecordWritten: The event instance was null.", ModuleName, EncryptDebugLog);
                 return;
             }
 
@@ -743,12 +743,12 @@ namespace MainService
 
             if (DateTime.Now - _lastReceivedBiometrics < new TimeSpan(0, 0, 0, 0, 250))
             {
-                Utils.Verbose("ELogWatcher2_EventRecordWritten: Received duplicated Event 1605", ModuleName, EncryptDebugLog);
+                Utils.Verbose("BiometricsLogWatcher_EventRecordWritten: Received duplicated Event 1605", ModuleName, EncryptDebugLog);
                 return;
             }
 
             _lastReceivedBiometrics = DateTime.Now;
-            Utils.Verbose("ELogWatcher2_EventRecordWritten: Received Event 1605", ModuleName, EncryptDebugLog);
+            Utils.Verbose("BiometricsLogWatcher_EventRecordWritten: Received Event 1605", ModuleName, EncryptDebugLog);
 
             if (CurrentLockState != HidLockState.LOCK)
                 return;
@@ -758,16 +758,16 @@ namespace MainService
             TdpSvcUtils.HidUnlock(ActionFactor.BIOMETRICS);
             SoundUtils.StopAlarm(ModuleName, EncryptDebugLog);
 
-            Utils.Verbose("ELogWatcher2_EventRecordWritten: Temporary Unlocked", ModuleName, EncryptDebugLog);
+            Utils.Verbose("BiometricsLogWatcher_EventRecordWritten: Temporary Unlocked", ModuleName, EncryptDebugLog);
 
             Thread.Sleep(2000);
             TdpSvcUtils.HidLock(factor);
-            if (Obj.UseSoundAlarm)
+            if (Policy.UseSoundAlarm)
             {
                 SoundUtils.StartAlarm(ModuleName, EncryptDebugLog);
             }
 
-            Utils.Verbose("ELogWatcher2_EventRecordWritten: Relocked", ModuleName, EncryptDebugLog);
+            Utils.Verbose("BiometricsLogWatcher_EventRecordWritten: Relocked", ModuleName, EncryptDebugLog);
 
             //Don't change LastHIDLockTime
             CommonUtils.SetRegistryValue(SubKey, "LastHIDLockTime", lastHidLockTimeReg, RegistryValueKind.String);
@@ -787,28 +787,28 @@ namespace MainService
             NetworkChange.NetworkAvailabilityChanged -= NetworkChange_NetworkAvailabilityChanged;
             Utils.Verbose("OnStop: NetworkChange event handler", ModuleName, EncryptDebugLog);
 
-            if (_watcher3 != null)
+            if (_policyDataWatcher != null)
             {
-                _watcher3.Stop();
-                _watcher3 = null;
+                _policyDataWatcher.Stop();
+                _policyDataWatcher = null;
             }
 
-            if (_watcher2 != null)
+            if (_clientStatusWatcher != null)
             {
-                _watcher2.Stop();
-                _watcher2 = null;
+                _clientStatusWatcher.Stop();
+                _clientStatusWatcher = null;
             }
 
-            if (_watcher != null)
+            if (_forceUnlockWatcher != null)
             {
-                _watcher.Stop();
-                _watcher = null;
+                _forceUnlockWatcher.Stop();
+                _forceUnlockWatcher = null;
             }
 
             Utils.Verbose("OnStop: Stopped registry monitoring", ModuleName, EncryptDebugLog);
 
-            _eLogWatcher2.Enabled = false;
-            _eLogWatcher.Enabled = false;
+            _biometricsLogWatcher.Enabled = false;
+            _securityLogWatcher.Enabled = false;
             Utils.Verbose("OnStop: Stopped event-log monitoring", ModuleName, EncryptDebugLog);
 
             if (_watcherRemovable != null)
@@ -884,7 +884,7 @@ namespace MainService
 
             if (IsRegistered)
             {
-                if (Obj.UseOffHour)
+                if (Policy.UseOffHour)
                 {
                     CheckOffHour();
                 }
@@ -901,19 +901,19 @@ namespace MainService
                 if (ReceivedRemoteWipe)
                 {
                     TdpSvcUtils.HidLock(ActionFactor.WIPE_CLOUD);
-                    if (Obj.UseSoundAlarm)
+                    if (Policy.UseSoundAlarm)
                     {
                         SoundUtils.StartAlarm(ModuleName, EncryptDebugLog);
                     }
 
                     TdpSvcUtils.AddEventLog(TdpActionsType.REMOTEWIPE, ActionFactor.WIPE_CLOUD);
                     
-                    var returnCode = SvcUtils.ExecuteFullWipe(Obj.EraseType, ModuleName, EncryptDebugLog);
+                    var returnCode = SvcUtils.ExecuteFullWipe(Policy.EraseType, ModuleName, EncryptDebugLog);
                     Utils.Verbose("timer_Elapsed: returnCode=" + returnCode, ModuleName, EncryptDebugLog);
 
                     if (_fullWipeCount < MaxWipeCount)
                     {
-                        TdpSvcUtils.AddEventLog2("ReturnCode=" + returnCode, EventLogEntryType.Error);
+                        TdpSvcUtils.AddWindowsEventLog("ReturnCode=" + returnCode, EventLogEntryType.Error);
 
                         CommonUtils.SetRegistryValue(SubKey, "LastReturnCode", returnCode, RegistryValueKind.DWord);
 
@@ -945,7 +945,7 @@ namespace MainService
                             TdpSvcUtils.AddEventLog(TdpActionsType.REMOTEWIPE, ActionFactor.TIMERLOCK);
                         }
 
-                        var returnCode = SvcUtils.ExecuteFullWipe(Obj.EraseType, ModuleName, EncryptDebugLog);
+                        var returnCode = SvcUtils.ExecuteFullWipe(Policy.EraseType, ModuleName, EncryptDebugLog);
 
                         Utils.Verbose("timer_Elapsed: returnCode=" + returnCode, ModuleName, EncryptDebugLog);
 
@@ -953,7 +953,7 @@ namespace MainService
                         {
                             CommonUtils.SetRegistryValue(SubKey, "LastReturnCode", returnCode, RegistryValueKind.DWord);
 
-                            TdpSvcUtils.AddEventLog2("ReturnCode=" + returnCode, EventLogEntryType.Error);
+                            TdpSvcUtils.AddWindowsEventLog("ReturnCode=" + returnCode, EventLogEntryType.Error);
 
                             if (returnCode != 98)
                             {
@@ -985,7 +985,7 @@ namespace MainService
                 if (CurrentLockState == HidLockState.LOCK && obTools32LockState == 1)
                 {
                     TdpSvcUtils.HidLock(ActionFactor.OBTOOLS);
-                    if (Obj.UseSoundAlarm)
+                    if (Policy.UseSoundAlarm)
                     {
                         SoundUtils.StartAlarm(ModuleName, EncryptDebugLog);
                     }
@@ -1026,7 +1026,7 @@ namespace MainService
 
                             TdpSvcUtils.HidLock(ActionFactor.REMOTELOCK_CLOUD);
 
-                            if (Obj.UseSoundAlarm)
+                            if (Policy.UseSoundAlarm)
                             {
                                 SoundUtils.StartAlarm(ModuleName, EncryptDebugLog);
                             }
@@ -1048,7 +1048,7 @@ namespace MainService
                             {
                                 Utils.Verbose("timer_Elapsed: Succeeded to remove bit-locker key", ModuleName, EncryptDebugLog);
 
-                                _watcher2.Stop();
+                                _clientStatusWatcher.Stop();
 
                                 CommonUtils.SetRegistryValue(SubKey, "ClientStatus", 0, RegistryValueKind.DWord);
                                 CommonUtils.SystemRestart();
@@ -1120,7 +1120,7 @@ namespace MainService
                 return;
             }
 
-            if (Obj.UseOffHour)
+            if (Policy.UseOffHour)
             {
                 CheckOffHour();
             }
@@ -1147,19 +1147,19 @@ namespace MainService
                     CommonUtils.DisableWindowsLockScreen(_antiNoLockScreen);//Workaround!!
 
                     LockConnection = _checkConnection && SvcUtils.Check_Connection();
-                    LockDg = _checkDg && SvcUtils.Check_DG2(_registeredDgAddresses, ModuleName, EncryptDebugLog);
+                    LockDg = _checkDg && SvcUtils.Check_DG(_registeredDgAddresses, ModuleName, EncryptDebugLog);
 
                     var confirmedTimeUtc = _lastSsidConfirmedUtc;
                     var prevLockSsid = LockSsid;
-                    LockSsid = _checkSsid && SvcUtils.Check_SSID2(_registeredSsids, prevLockSsid,
-                         _lastSsidConfirmedUtc, Obj.SsidWaitPeriod, ModuleName, EncryptDebugLog, out confirmedTimeUtc);
+                    LockSsid = _checkSsid && SvcUtils.Check_SSID(_registeredSsids, prevLockSsid,
+                         _lastSsidConfirmedUtc, Policy.SsidWaitPeriod, ModuleName, EncryptDebugLog, out confirmedTimeUtc);
                     _lastSsidConfirmedUtc = confirmedTimeUtc;
 
-                    LockSimCard = _checkSimCard && SvcUtils.CheckSimCard3(ModuleName, EncryptDebugLog);
+                    LockSimCard = _checkSimCard && SvcUtils.CheckSimCard(ModuleName, EncryptDebugLog);
 
                     if (_checkSimChange)
                     {
-                        var currentWwanIds = WwanInfo.GetWwanIds2(WwanInfo.GetMbiInfo2());
+                        var currentWwanIds = WwanInfo.GetWwanIds(WwanInfo.GetMbiInfo());
 
                         if (currentWwanIds != null)
                         {
@@ -1207,9 +1207,9 @@ namespace MainService
 
                    TdpSvcUtils.ExecuteActions();
                    
-                    CheckWifiProfiles2();
+                    CheckWifiProfiles();
 
-                    if (Obj.EraseAfterLock && CurrentLockState == HidLockState.LOCK)
+                    if (Policy.EraseAfterLock && CurrentLockState == HidLockState.LOCK)
                     {
                         FullWipeAfterLock = CheckWipeAfterLock();
                     }
@@ -1253,7 +1253,7 @@ namespace MainService
                                 {
                                     TimerLocked = true;
                                     TdpSvcUtils.HidLock(ActionFactor.TIMERLOCK);
-                                    if (Obj.UseSoundAlarm)
+                                    if (Policy.UseSoundAlarm)
                                     {
                                         SoundUtils.StartAlarm(ModuleName, EncryptDebugLog);
                                     }
@@ -1343,27 +1343,27 @@ namespace MainService
 
         private static void GeoWatcher_StatusChanged(object sender, GeoPositionStatusChangedEventArgs e)
         {
-            string message0;
+            string message;
             switch (e.Status)
             {
                 case GeoPositionStatus.Disabled:
-                    message0 = "Location services are disabled. Use the Settings charm to enable them.";
+                    message = "Location services are disabled. Use the Settings charm to enable them.";
                     break;
                 case GeoPositionStatus.Initializing:
-                    message0 = "Geolocation service is initializing.";
+                    message = "Geolocation service is initializing.";
                     break;
                 case GeoPositionStatus.NoData:
-                    message0 = "Location service data is not available.";
+                    message = "Location service data is not available.";
                     break;
                 case GeoPositionStatus.Ready:
-                    message0 = "Location is available.";
+                    message = "Location is available.";
                     break;
                 default:
-                    message0 = "Unknown PositionStatus value (" + e.Status + ").";
+                    message = "Unknown PositionStatus value (" + e.Status + ").";
                     break;
             }
 
-            Utils.Verbose("geoWatcher_StatusChanged: " + message0, ModuleName, EncryptDebugLog);
+            Utils.Verbose("geoWatcher_StatusChanged: " + message, ModuleName, EncryptDebugLog);
         }
 
         private void GeoWatcher_PositionChanged(object sender, GeoPositionChangedEventArgs<GeoCoordinate> e)
@@ -1406,7 +1406,7 @@ namespace MainService
                            coord.Longitude.ToString(CultureInfo.InvariantCulture) + "," +
                            accuracy.ToString(CultureInfo.InvariantCulture) + ",";
 
-                if (Obj.GeoFence.Count == 0)
+                if (Policy.GeoFence.Count == 0)
                 {
                     message += "N/A";
                     CommonUtils.AppendText(logPath, message + Environment.NewLine, Encoding.UTF8);
@@ -1415,7 +1415,7 @@ namespace MainService
                     return;
                 }
 
-                foreach (var geoData in Obj.GeoFence)
+                foreach (var geoData in Policy.GeoFence)
                 {
                     if (geoData.Bypass)
                     {
@@ -1473,19 +1473,19 @@ namespace MainService
         }
 
 
-        private void CheckWifiProfiles2()
+        private void CheckWifiProfiles()
         {
             if (!_checkWifiProfile)
                 return;
 
-            var removedSsids = WlanUtils.RemoveRegisteredProfiles((WifiCheckType)Obj.WifiChecktype, _registeredSsids, ModuleName, EncryptDebugLog);
+            var removedSsids = WlanUtils.RemoveRegisteredProfiles((WifiCheckType)Policy.WifiChecktype, _registeredSsids, ModuleName, EncryptDebugLog);
 
             if (removedSsids.Count == 0)
                 return;
 
             var removedSsidsStr = string.Join(",", removedSsids);
 
-            Utils.Verbose("CheckWifiProfiles2: Removed WiFi profile :" + removedSsidsStr, ModuleName, EncryptDebugLog);
+            Utils.Verbose("CheckWifiProfiles: Removed WiFi profile :" + removedSsidsStr, ModuleName, EncryptDebugLog);
             TdpSvcUtils.AddEventLog(TdpActionsType.INFORMATION, ActionFactor.WIFI_FILTERING, removedSsidsStr);
 
             string line1Ja= "登録されていない無線ネットワーク接続プロファイルを検知しました。 " + removedSsidsStr;
@@ -1542,7 +1542,7 @@ namespace MainService
         private static void CheckOffHour()
         {
             var prev = TimedForceUnlock;
-            TimedForceUnlock = IsOffHour(Obj.OffHour);
+            TimedForceUnlock = IsOffHour(Policy.OffHour);
 
             if (prev != TimedForceUnlock)
             {
@@ -1592,32 +1592,32 @@ namespace MainService
             {
                 var policyDataEncStr = Encoding.UTF8.GetString(policyData);
                 Utils.Verbose("LoadSettings: testEnc=" + policyDataEncStr, ModuleName, EncryptDebugLog);
-                var test = Encryption.DecryptString(policyDataEncStr, "<policy-passphrase>");
-                Utils.Verbose("LoadSettings: test length=" + test?.Length, ModuleName, EncryptDebugLog);
+                var policyXml = Encryption.DecryptString(policyDataEncStr, "<policy-passphrase>");
+                Utils.Verbose("LoadSettings: test length=" + policyXml?.Length, ModuleName, EncryptDebugLog);
 
-                using (TextReader reader = new StringReader(test))
+                using (TextReader reader = new StringReader(policyXml))
                 {
                     var serializer = new XmlSerializer(typeof(Settings));
-                    Obj = (Settings)serializer.Deserialize(reader);
+                    Policy = (Settings)serializer.Deserialize(reader);
                 }
 
                 Utils.Verbose("LoadSettings: Converted XML to object", ModuleName, EncryptDebugLog);
             }
             else
             {
-                PolicyUtils.GetDefaultPalams();
+                PolicyUtils.GetDefaultParams();
             }
 
-            _checkConnection = (Obj.Policies & 8) != 0;
-            _checkDg = (Obj.Policies & 16) != 0;
-            _checkLocation = (Obj.Policies & 32) != 0;
-            _checkSsid = (Obj.Policies & 2) != 0;
-            _checkPass = (Obj.Policies & 128) != 0;
-            _checkWifiProfile = (Obj.Policies & 1024) != 0;
-            _checkPolling = (Obj.Policies & 512) != 0;
-            _checkSimCard = (Obj.Policies & 2048) != 0;
-            _checkSimChange = (Obj.Policies & 4) != 0;
-            _checkNecLocation = (Obj.Policies & 4096) != 0;
+            _checkConnection = (Policy.Policies & 8) != 0;
+            _checkDg = (Policy.Policies & 16) != 0;
+            _checkLocation = (Policy.Policies & 32) != 0;
+            _checkSsid = (Policy.Policies & 2) != 0;
+            _checkPass = (Policy.Policies & 128) != 0;
+            _checkWifiProfile = (Policy.Policies & 1024) != 0;
+            _checkPolling = (Policy.Policies & 512) != 0;
+            _checkSimCard = (Policy.Policies & 2048) != 0;
+            _checkSimChange = (Policy.Policies & 4) != 0;
+            _checkNecLocation = (Policy.Policies & 4096) != 0;
 
             if (_checkConnection == false)
             {
@@ -1651,7 +1651,7 @@ namespace MainService
             if (_checkSimCard)
             {
                 Utils.Verbose("LoadSettings: SimCard check is enabled.", ModuleName, EncryptDebugLog);
-                if (WwanInfo.GetMbiInfo2() == null)
+                if (WwanInfo.GetMbiInfo() == null)
                 {
                     Utils.Verbose("LoadSettings: No WWAN adapter is found.", ModuleName, EncryptDebugLog);
                 }
@@ -1674,9 +1674,9 @@ namespace MainService
                 Utils.Verbose("LoadSettings: SIM card change check is enabled.", ModuleName, EncryptDebugLog);
             }
 
-            if (_checkDg == true && string.IsNullOrEmpty(Obj.DefaultGateway) == false)
+            if (_checkDg == true && string.IsNullOrEmpty(Policy.DefaultGateway) == false)
             {
-                var parsedDg = Obj.DefaultGateway.Replace(" ", "").Replace("　", "").Split(_delimiterChars, StringSplitOptions.RemoveEmptyEntries);
+                var parsedDg = Policy.DefaultGateway.Replace(" ", "").Replace("　", "").Split(_delimiterChars, StringSplitOptions.RemoveEmptyEntries);
                 _registeredDgAddresses = new IPAddress[parsedDg.Length];
                 var cnt = parsedDg.Length;
                 if (cnt > 3)
@@ -1700,21 +1700,21 @@ namespace MainService
             }
 
             Utils.Verbose("LoadSettings: _checkSsid=" + _checkSsid + ", _checkWifiProfile=" + _checkWifiProfile
-                 + ", Obj.WifiChecktype=" + (WifiCheckType)Obj.WifiChecktype + ", Obj.Ssid=" + Obj.Ssid, ModuleName, EncryptDebugLog);
+                 + ", Policy.WifiChecktype=" + (WifiCheckType)Policy.WifiChecktype + ", Policy.Ssid=" + Policy.Ssid, ModuleName, EncryptDebugLog);
 
-            if (_checkSsid || _checkWifiProfile && Obj.WifiChecktype == (int)WifiCheckType.Registered)
+            if (_checkSsid || _checkWifiProfile && Policy.WifiChecktype == (int)WifiCheckType.Registered)
             {
-                if (string.IsNullOrEmpty(Obj.Ssid))
+                if (string.IsNullOrEmpty(Policy.Ssid))
                 {
-                    Utils.Verbose("LoadSettings: Obj.Ssid= null or empty. ", ModuleName, EncryptDebugLog);
+                    Utils.Verbose("LoadSettings: Policy.Ssid= null or empty. ", ModuleName, EncryptDebugLog);
                     _checkSsid = false;
                     LockSsid = false;
                     _checkWifiProfile = false;
                 }
                 else
                 {
-                    Utils.Verbose("LoadSettings: Obj.Ssid=" + Obj.Ssid, ModuleName, EncryptDebugLog);
-                    var parsedSsid = Obj.Ssid.Split(_delimiterChars, StringSplitOptions.RemoveEmptyEntries);
+                    Utils.Verbose("LoadSettings: Policy.Ssid=" + Policy.Ssid, ModuleName, EncryptDebugLog);
+                    var parsedSsid = Policy.Ssid.Split(_delimiterChars, StringSplitOptions.RemoveEmptyEntries);
                     _registeredSsids = new string[Math.Min(parsedSsid.Length, 10)];
                     var cnt = parsedSsid.Length;
                     if (cnt > 10)
@@ -1759,8 +1759,8 @@ namespace MainService
 
             if (_checkPolling)
             {
-                _timerLockSpan = TimeSpan.FromHours(Obj.TimerLockHour);
-                _timerEraseSpan = Obj.TimerLockHour == 0 ? TimeSpan.Zero : TimeSpan.FromHours(Obj.TimerEraseHour);
+                _timerLockSpan = TimeSpan.FromHours(Policy.TimerLockHour);
+                _timerEraseSpan = Policy.TimerLockHour == 0 ? TimeSpan.Zero : TimeSpan.FromHours(Policy.TimerEraseHour);
             }
             else
             {
@@ -1769,17 +1769,17 @@ namespace MainService
                 TimerErase = false;
             }
 
-            if (Obj.EraseAfterLock)
+            if (Policy.EraseAfterLock)
             {
-                _tsLockAndWipe = TimeSpan.FromHours(Obj.LockHoursToErase);
-                Utils.Verbose("LoadSettings: Obj.LockHoursToErase=" + Obj.LockHoursToErase + " _tsLockAndWipe Days=" + _tsLockAndWipe.Days + " Hours=" + _tsLockAndWipe.Hours + " Minutes=" + _tsLockAndWipe.Minutes,
+                _tsLockAndWipe = TimeSpan.FromHours(Policy.LockHoursToErase);
+                Utils.Verbose("LoadSettings: Policy.LockHoursToErase=" + Policy.LockHoursToErase + " _tsLockAndWipe Days=" + _tsLockAndWipe.Days + " Hours=" + _tsLockAndWipe.Hours + " Minutes=" + _tsLockAndWipe.Minutes,
                     ModuleName, EncryptDebugLog);
             }
 
-            Utils.SetUninstallPassword32(Obj.UninstallPass);
-            Utils.SetUninstallPassword(Obj.UninstallPass);
+            Utils.SetUninstallPassword32(Policy.UninstallPass);
+            Utils.SetUninstallPassword(Policy.UninstallPass);
 
-            if (!Obj.UseOffHour && TimedForceUnlock)
+            if (!Policy.UseOffHour && TimedForceUnlock)
             {
                 TimedForceUnlock = false;
                 ForceUnlock = false;
@@ -1787,8 +1787,8 @@ namespace MainService
                 Utils.Verbose("LoadSettings: Disabled OffHour.", ModuleName, EncryptDebugLog);
             }
 
-            Utils.Verbose("LoadSettings: UseSoundAlarm=" + Obj.UseSoundAlarm, ModuleName, EncryptDebugLog);
-            if (!Obj.UseSoundAlarm)
+            Utils.Verbose("LoadSettings: UseSoundAlarm=" + Policy.UseSoundAlarm, ModuleName, EncryptDebugLog);
+            if (!Policy.UseSoundAlarm)
             {
                 SoundUtils.StopAlarm(ModuleName, EncryptDebugLog);
             }

@@ -37,7 +37,7 @@ namespace MainService
             TdpSvc.CurrentLockState = HidLockState.LOCK;
             AddEventLog(TdpActionsType.HIDLOCK, factor);
 
-            SvcUtils.ShowLockScreenOnDesktop2(TdpSvc.Obj.LockMessage1, TdpSvc.Obj.LockMessage2, factor, ModuleName, TdpSvc.EncryptDebugLog);
+            SvcUtils.ShowLockScreenOnDesktop(TdpSvc.Policy.LockMessage1, TdpSvc.Policy.LockMessage2, factor, ModuleName, TdpSvc.EncryptDebugLog);
         }
 
         internal static void HidUnlock(ActionFactor factor)
@@ -78,7 +78,7 @@ namespace MainService
                     return;
 
                 HidLock(factor);
-                if (TdpSvc.Obj.UseSoundAlarm)
+                if (TdpSvc.Policy.UseSoundAlarm)
                 {
                     SoundUtils.StartAlarm(ModuleName, TdpSvc.EncryptDebugLog);
                 }
@@ -104,7 +104,7 @@ namespace MainService
                 return;
             }
 
-            if (string.IsNullOrEmpty(TdpSvc.Obj.UnlockKey) || key != TdpSvc.Obj.UnlockKey)
+            if (string.IsNullOrEmpty(TdpSvc.Policy.UnlockKey) || key != TdpSvc.Policy.UnlockKey)
             {
                 Utils.Verbose("CheckRemovableDrive: The unlock key on " + driveLetter + " does not match.", ModuleName, TdpSvc.EncryptDebugLog);
                 return;
@@ -148,9 +148,9 @@ namespace MainService
         }
 
         // Writes to the Windows event log under the service's name.
-        internal static void AddEventLog2(string message, EventLogEntryType type)
+        internal static void AddWindowsEventLog(string message, EventLogEntryType type)
         {
-            Utils.Verbose("AddEventLog2: " + message, ModuleName, TdpSvc.EncryptDebugLog);
+            Utils.Verbose("AddWindowsEventLog: " + message, ModuleName, TdpSvc.EncryptDebugLog);
             EventLog.WriteEntry("TDPSvc", message, type);
         }
     }

@@ -80,7 +80,7 @@ namespace TDPLib
 
         public static void SetNullPolicy(TdpModule tdpModule, bool encryptDebugLog)
         {
-            SetPolicy(PolicyUtils.GetDefaultPalams(), tdpModule, encryptDebugLog);
+            SetPolicy(PolicyUtils.GetDefaultParams(), tdpModule, encryptDebugLog);
         }
 
         public static HttpStatusCode SendSystemInformation(TdpModule tdpModule, string server, bool useSsl, ProxySetting proxySetting, bool encryptDebugLog)
@@ -116,7 +116,7 @@ namespace TDPLib
                     VaioPassKeySupport = passKey.IsPassKeySupport,
                     VaioPassKeyEnabled = passKey.IsPassKeyEnabled
                 }),
-                ["WWAN"] = WwanInfo.GetMbiInfo2() is MobileBroadbandInterface mbi ? JObject.FromObject(mbi) : null
+                ["WWAN"] = WwanInfo.GetMbiInfo() is MobileBroadbandInterface mbi ? JObject.FromObject(mbi) : null
             };
             var status = Post(tdpModule, server, useSsl, proxySetting, "sysinfo", body, encryptDebugLog, out _);
             if (status == HttpStatusCode.OK)

@@ -52,7 +52,7 @@ namespace TDPLib
         public const string ValueNameLastUpdate = @"LastUpdateTime";
         public const string ValueNameDataCreation = @"DataCreationTime";
         public const string ValueNameSerialNumber = @"SerialNumber";
-        public const string ValueNameLaseReturnCode = @"LastReturnCode";
+        public const string ValueNameLastReturnCode = @"LastReturnCode";
         public const string ValueNamePolicyId = @"PolicyId";
         public const string ValueNameNoBlKeys = @"NoBLKeys";
         public const string ValueNameWwanIds = @"WwanIds";

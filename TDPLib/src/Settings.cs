@@ -79,7 +79,7 @@ namespace TDPLib
         /// Gets default TDP settings
         /// </summary>
         /// <returns></returns>
-        public static Settings GetDefaultPalams()
+        public static Settings GetDefaultParams()
         {
             // 各項目の初期化
             return new Settings

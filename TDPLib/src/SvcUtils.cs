@@ -34,7 +34,7 @@ namespace TDPLib
         }
 
         // Check if the device's default gateway address matches registered policy
-        public static bool Check_DG2(IPAddress[] registeredDgAddresses, TdpModule moduleName, bool encryptDebugLog)
+        public static bool Check_DG(IPAddress[] registeredDgAddresses, TdpModule moduleName, bool encryptDebugLog)
         {
             // Get default gateway address
             foreach (NetworkInterface nif in NetworkInterface.GetAllNetworkInterfaces())
@@ -53,7 +53,7 @@ namespace TDPLib
                             {
                                 if (registeredDgAddresses.Contains(address.Address))
                                 {
-                                    Utils.Verbose("check_DG2: Matched address of " + nif.Name + " (" + address.Address?.ToString() + ")", moduleName, encryptDebugLog);
+                                    Utils.Verbose("check_DG: Matched address of " + nif.Name + " (" + address.Address?.ToString() + ")", moduleName, encryptDebugLog);
                                     pass = true;
                                 }
                                 if (pass) { break; }
@@ -62,7 +62,7 @@ namespace TDPLib
                             // Compare with policy file
                             if (pass == false)
                             {
-                                Utils.Verbose("check_DG2: Address of " + nif.Name + " does not match! Gw address is " + addressCollection[0].Address?.ToString(), moduleName, encryptDebugLog);
+                                Utils.Verbose("check_DG: Address of " + nif.Name + " does not match! Gw address is " + addressCollection[0].Address?.ToString(), moduleName, encryptDebugLog);
                                 return true;
                             }
                         }
@@ -75,15 +75,15 @@ namespace TDPLib
         }
 
         // Check if the device's SSID matches registered policy
-        public static bool Check_SSID2(string[] registeredSsids, bool lastState, DateTime lastSsidConfirmedUtc, double ssidWaitPeriod, TdpModule moduleName, bool encryptDebugLog, out DateTime updatedLastSsidConfirmedUtc)
+        public static bool Check_SSID(string[] registeredSsids, bool lastState, DateTime lastSsidConfirmedUtc, double ssidWaitPeriod, TdpModule moduleName, bool encryptDebugLog, out DateTime updatedLastSsidConfirmedUtc)
         {
-            Utils.Verbose(nameof(Check_SSID2) + ": lastState=" + lastState.ToString(), moduleName, encryptDebugLog);
-            Utils.Verbose(nameof(Check_SSID2) + ": received lastSsidConfirmed=" + lastSsidConfirmedUtc.ToLocalTime().ToString(), moduleName, encryptDebugLog);
+            Utils.Verbose(nameof(Check_SSID) + ": lastState=" + lastState.ToString(), moduleName, encryptDebugLog);
+            Utils.Verbose(nameof(Check_SSID) + ": received lastSsidConfirmed=" + lastSsidConfirmedUtc.ToLocalTime().ToString(), moduleName, encryptDebugLog);
             updatedLastSsidConfirmedUtc = lastSsidConfirmedUtc;
 
             // Compare in-range SSIDs with ones in accepted list (OR condition : any accepted SSID can be allowed)                 
             var registeredSsidsCount = registeredSsids.Length;
-            Utils.Verbose(nameof(Check_SSID2) + ": Registered SSIDs count in policy : " + registeredSsidsCount.ToString(), moduleName, encryptDebugLog);
+            Utils.Verbose(nameof(Check_SSID) + ": Registered SSIDs count in policy : " + registeredSsidsCount.ToString(), moduleName, encryptDebugLog);
 
             try
             {
@@ -91,17 +91,17 @@ namespace TDPLib
                 switch (foundSsids[0])
                 {
                     case "No WiFi Adapter":
-                        Utils.Verbose(nameof(Check_SSID2) + ": foundSsids[0]=" + foundSsids[0], moduleName, encryptDebugLog);
+                        Utils.Verbose(nameof(Check_SSID) + ": foundSsids[0]=" + foundSsids[0], moduleName, encryptDebugLog);
                         return lastState;
                     case "ERROR":
-                        Utils.Verbose(nameof(Check_SSID2) + ": foundSsids[0]=" + foundSsids[0], moduleName, encryptDebugLog);
+                        Utils.Verbose(nameof(Check_SSID) + ": foundSsids[0]=" + foundSsids[0], moduleName, encryptDebugLog);
                         return lastState;
                     case "No SSID":
-                        Utils.Verbose(nameof(Check_SSID2) + ": foundSsids[0]=" + foundSsids[0], moduleName, encryptDebugLog);
+                        Utils.Verbose(nameof(Check_SSID) + ": foundSsids[0]=" + foundSsids[0], moduleName, encryptDebugLog);
                         break;
                     default:// SSID found
                         var foundSsidsCount = foundSsids.Count;
-                        Utils.Verbose(nameof(Check_SSID2) + ": Found SSIDs :" + foundSsidsCount.ToString(), moduleName, encryptDebugLog);
+                        Utils.Verbose(nameof(Check_SSID) + ": Found SSIDs :" + foundSsidsCount.ToString(), moduleName, encryptDebugLog);
 
                         for (int i = 0; i < foundSsidsCount; i++)
                         {
@@ -109,10 +109,10 @@ namespace TDPLib
                             {
                                 if (registeredSsids[j] == foundSsids[i])
                                 {
-                                    Utils.Verbose(nameof(Check_SSID2) + ": In range : " + registeredSsids[j], moduleName, encryptDebugLog);
+                                    Utils.Verbose(nameof(Check_SSID) + ": In range : " + registeredSsids[j], moduleName, encryptDebugLog);
                                     updatedLastSsidConfirmedUtc = DateTime.UtcNow;
                                     CommonUtils.SetRegistryValue("SOFTWARE\\CalnoRex\\TDP", "LastCheckTime", updatedLastSsidConfirmedUtc.ToString("G", CultureInfo.InvariantCulture), RegistryValueKind.String);
-                                    Utils.Verbose(nameof(Check_SSID2) + ": updatedLastSsidConfirmed=" + updatedLastSsidConfirmedUtc.ToLocalTime().ToString(), moduleName, encryptDebugLog);
+                                    Utils.Verbose(nameof(Check_SSID) + ": updatedLastSsidConfirmed=" + updatedLastSsidConfirmedUtc.ToLocalTime().ToString(), moduleName, encryptDebugLog);
                                     return false;
                                 }
                                 else if (registeredSsids[j].EndsWith("*"))//wild card match
@@ -120,24 +120,24 @@ namespace TDPLib
                                     string starStripped = registeredSsids[j].Replace("*", "");
                                     if (foundSsids[i].StartsWith(starStripped))
                                     {
-                                        Utils.Verbose(nameof(Check_SSID2) + ": In range(wildcard) : " + registeredSsids[j], moduleName, encryptDebugLog);
+                                        Utils.Verbose(nameof(Check_SSID) + ": In range(wildcard) : " + registeredSsids[j], moduleName, encryptDebugLog);
 
                                         updatedLastSsidConfirmedUtc = DateTime.UtcNow;
                                         CommonUtils.SetRegistryValue("SOFTWARE\\CalnoRex\\TDP", "LastCheckTime", updatedLastSsidConfirmedUtc.ToString("G", CultureInfo.InvariantCulture), RegistryValueKind.String);
-                                        Utils.Verbose(nameof(Check_SSID2) + ": updatedLastSsidConfirmed=" + updatedLastSsidConfirmedUtc.ToLocalTime().ToString(), moduleName, encryptDebugLog);
+                                        Utils.Verbose(nameof(Check_SSID) + ": updatedLastSsidConfirmed=" + updatedLastSsidConfirmedUtc.ToLocalTime().ToString(), moduleName, encryptDebugLog);
                                         return false;
                                     }
                                 }
                             }
-                            Utils.Verbose(nameof(Check_SSID2) + ": Out of range : " + foundSsids[i], moduleName, encryptDebugLog);
+                            Utils.Verbose(nameof(Check_SSID) + ": Out of range : " + foundSsids[i], moduleName, encryptDebugLog);
                         }
-                        Utils.Verbose(nameof(Check_SSID2) + ": All registered SSID weren't found.", moduleName, encryptDebugLog);
+                        Utils.Verbose(nameof(Check_SSID) + ": All registered SSID weren't found.", moduleName, encryptDebugLog);
                         break;
                 }
             }
             catch (Exception e)
             {
-                Utils.Verbose(nameof(Check_SSID2) + ": OtherException:" + e.HelpLink + e.Message, moduleName, encryptDebugLog);
+                Utils.Verbose(nameof(Check_SSID) + ": OtherException:" + e.HelpLink + e.Message, moduleName, encryptDebugLog);
             }
 
             // Reaching here means SSID is deviated.
@@ -149,27 +149,27 @@ namespace TDPLib
             TimeSpan span = DateTime.UtcNow - updatedLastSsidConfirmedUtc;
 
             // BOOL CHECK & PRESERVATION
-            Utils.Verbose("Check_SSID2: Now: " + DateTime.UtcNow.ToLocalTime() + " updatedLastSsidConfirmed: " + updatedLastSsidConfirmedUtc.ToLocalTime() + " TimeSpan:" + span.TotalHours, moduleName, encryptDebugLog);
+            Utils.Verbose("Check_SSID: Now: " + DateTime.UtcNow.ToLocalTime() + " updatedLastSsidConfirmed: " + updatedLastSsidConfirmedUtc.ToLocalTime() + " TimeSpan:" + span.TotalHours, moduleName, encryptDebugLog);
             return span.TotalHours >= ssidWaitPeriod;
 
         }
 
         // returns true if : UnexpectedlyAbsent
-        public static bool CheckSimCard3(TdpModule moduleName, bool encryptDebugLog)
+        public static bool CheckSimCard(TdpModule moduleName, bool encryptDebugLog)
         {
             var result = false;
-            var mbi = WwanInfo.GetMbiInfo2();
+            var mbi = WwanInfo.GetMbiInfo();
             if (mbi != null)
             {
                 if (mbi.DeviceStatus == "SimNotInserted")
                 {
-                    Utils.Verbose(nameof(CheckSimCard3) + ": Detected Removed", moduleName, encryptDebugLog);
+                    Utils.Verbose(nameof(CheckSimCard) + ": Detected Removed", moduleName, encryptDebugLog);
                     result = true;
                 }
             }
             else
             {
-                Utils.Verbose(nameof(CheckSimCard3) + ": No WWAN adapter", moduleName, encryptDebugLog);
+                Utils.Verbose(nameof(CheckSimCard) + ": No WWAN adapter", moduleName, encryptDebugLog);
             }
             return result;
         }
@@ -235,19 +235,19 @@ namespace TDPLib
 
         #region Lock Screen
 
-        public static void ShowLockScreenOnDesktop2(string message1, string message2, ActionFactor fac, TdpModule tdpModule, bool encryptDebugLog)
+        public static void ShowLockScreenOnDesktop(string message1, string message2, ActionFactor fac, TdpModule tdpModule, bool encryptDebugLog)
         {
             string arguments = HttpUtility.UrlEncode(message1) + " " + HttpUtility.UrlEncode(message2 + " ") + " " + HttpUtility.UrlEncode(fac.DisplayName());
-            Utils.Verbose(nameof(ShowLockScreenOnDesktop2) + ": Arguments=" + arguments, tdpModule, encryptDebugLog);
+            Utils.Verbose(nameof(ShowLockScreenOnDesktop) + ": Arguments=" + arguments, tdpModule, encryptDebugLog);
 
             // Get into WinSta0\Default desktop and run rundll32 user32.dll, LockWorkStation
             var result = CommonUtils.StartProcessAndBypassUac("rundll32.exe user32.dll,LockWorkStation", "winsta0\\default",out CommonUtils.ProcessInformation procInfo1);
-            Utils.Verbose($"{nameof(ShowLockScreenOnDesktop2)}: result of LockWorkStation on winsta0\\default ={result} dwProcessId={procInfo1.dwProcessId} hProcess={procInfo1.hProcess} hThread={procInfo1.hThread}", tdpModule, encryptDebugLog);
+            Utils.Verbose($"{nameof(ShowLockScreenOnDesktop)}: result of LockWorkStation on winsta0\\default ={result} dwProcessId={procInfo1.dwProcessId} hProcess={procInfo1.hProcess} hThread={procInfo1.hThread}", tdpModule, encryptDebugLog);
             Thread.Sleep(100);
 
             // Get into WinSta0\WinLogon desktop and run LockScreen.exe
             result = CommonUtils.StartProcessAndBypassUac("LockScreen.exe " + arguments, "winsta0\\winlogon",out CommonUtils.ProcessInformation procInfo2);
-            Utils.Verbose($"{nameof(ShowLockScreenOnDesktop2)}: result of LockScreen on winsta0\\winlogon ={result} dwProcessId={procInfo2.dwProcessId} hProcess={procInfo2.hProcess} hThread={procInfo2.hThread}", tdpModule, encryptDebugLog);
+            Utils.Verbose($"{nameof(ShowLockScreenOnDesktop)}: result of LockScreen on winsta0\\winlogon ={result} dwProcessId={procInfo2.dwProcessId} hProcess={procInfo2.hProcess} hThread={procInfo2.hThread}", tdpModule, encryptDebugLog);
         }
 
         // ReShow information lock screen on the default desktop
@@ -432,7 +432,7 @@ namespace TDPLib
             if (Utils.CheckVaioSecureWipeSupport())
             {
                 // Executes VAIO Secure Wiper Tool
-                Utils.Verbose("ExecuteFullWipe2: Using VAIO Secure Wipe", tdpModule, encryptDebugLog);
+                Utils.Verbose("ExecuteFullWipe: Using VAIO Secure Wipe", tdpModule, encryptDebugLog);
                 if (ExecuteVaioSecureWipe(eraseType, tdpModule, encryptDebugLog) == (int)VswResult.OK)
                 {
                     CommonUtils.SystemRestart();
@@ -445,9 +445,9 @@ namespace TDPLib
 
             if (File.Exists(Consts.InstallDirectory + @"TRMU.exe"))
             {
-                Utils.Verbose("ExecuteFullWipe2: Using Hayakawa Engine", tdpModule, encryptDebugLog);
+                Utils.Verbose("ExecuteFullWipe: Using Hayakawa Engine", tdpModule, encryptDebugLog);
                 args = @"/PASS <TRMU_PASSWORD> /MODE 0";
-                Utils.Verbose("ExecuteFullWipe2: args=/PASS ******** /MODE 0", tdpModule, encryptDebugLog);
+                Utils.Verbose("ExecuteFullWipe: args=/PASS ******** /MODE 0", tdpModule, encryptDebugLog);
                 using (Process process = new Process())
                 {
                     process.StartInfo = new ProcessStartInfo
@@ -465,13 +465,13 @@ namespace TDPLib
             }
             else
             {
-                Utils.Verbose("ExecuteFullWipe2: Using Flash Erase Writer", tdpModule, encryptDebugLog);
+                Utils.Verbose("ExecuteFullWipe: Using Flash Erase Writer", tdpModule, encryptDebugLog);
                 args = @"/CALNOREX /S4";
-                Utils.Verbose("ExecuteFullWipe2: args=" + args, tdpModule, encryptDebugLog);
+                Utils.Verbose("ExecuteFullWipe: args=" + args, tdpModule, encryptDebugLog);
 
                 if (Process.GetProcessesByName("uEFI Flash Erase Writer").Length != 0)
                 {
-                    Utils.Verbose("ExecuteFullWipe2: Already executing.", tdpModule, encryptDebugLog);
+                    Utils.Verbose("ExecuteFullWipe: Already executing.", tdpModule, encryptDebugLog);
                     return 98;
                 }
 
@@ -490,7 +490,7 @@ namespace TDPLib
                     exitCode = process.ExitCode;
                 }
             }
-            Utils.Verbose("ExecuteFullWipe2: exitCode=" + exitCode, tdpModule, encryptDebugLog);
+            Utils.Verbose("ExecuteFullWipe: exitCode=" + exitCode, tdpModule, encryptDebugLog);
             return exitCode;
         }
         #endregion

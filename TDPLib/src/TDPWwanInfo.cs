@@ -20,7 +20,7 @@ namespace TDPLib
         [JsonProperty("ICCID")]
         public string SimIccId { get; set; }
         [JsonProperty("IMSI")]
-        public string SubscribeId { get; set; }
+        public string SubscriberId { get; set; }
         [JsonProperty("TelephoneNumbers")]
         public List<string> TelephoneNumbers { get; set; }
 

@@ -35,9 +35,9 @@ namespace TDPLib
                         }
                         Thread.Sleep(100);
                     }
-                    var result2 = wifiAdapter.GetResults();
+                    var wifiAdapterResult = wifiAdapter.GetResults();
 
-                    var scanResult = result2.ScanAsync();
+                    var scanResult = wifiAdapterResult.ScanAsync();
                     while(scanResult.Status != Windows.Foundation.AsyncStatus.Completed)
                     {
                         if (scanResult.Status == Windows.Foundation.AsyncStatus.Error)
@@ -49,7 +49,7 @@ namespace TDPLib
                         Thread.Sleep(100);
                     }
 
-                    var networks = result2.NetworkReport.AvailableNetworks;
+                    var networks = wifiAdapterResult.NetworkReport.AvailableNetworks;
                     if (networks.Count > 0)
                     {
                         ssidList.AddRange(networks.Select(network => network.Ssid));
@@ -111,9 +111,9 @@ namespace TDPLib
                         {
                             if (ssid.EndsWith("*"))
                             {
-                                var ssid2 = ssid.Replace("*", string.Empty);
-                                //check if begin with ssid2
-                                if (!profile.ProfileName.StartsWith(ssid2)) continue;
+                                var prefix = ssid.Replace("*", string.Empty);
+                                //check if begin with prefix
+                                if (!profile.ProfileName.StartsWith(prefix)) continue;
                                 Utils.Verbose($"CheckWifiProfiles: profile({profile.ProfileName}) is matched with {ssid}", tdpModule, encryptLog);
                                 isMatched = true;
                                 break;

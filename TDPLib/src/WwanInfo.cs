@@ -7,7 +7,7 @@ namespace TDPLib
     public static class WwanInfo
     {
         // The default mobile broadband modem and its SIM, or null when there is no modem.
-        public static MobileBroadbandInterface GetMbiInfo2()
+        public static MobileBroadbandInterface GetMbiInfo()
         {
             MobileBroadbandModem modem;
             try
@@ -29,12 +29,12 @@ namespace TDPLib
                 FirmwareVer = info.FirmwareInformation,
                 DeviceStatus = info.NetworkDeviceStatus.ToString(),
                 SimIccId = info.SimIccId,
-                SubscribeId = info.SubscriberId,
+                SubscriberId = info.SubscriberId,
                 TelephoneNumbers = info.TelephoneNumbers.ToList()
             };
         }
 
-        public static WwanIds GetWwanIds2(MobileBroadbandInterface mbi)
+        public static WwanIds GetWwanIds(MobileBroadbandInterface mbi)
         {
             if (mbi == null) return null;
             return new WwanIds

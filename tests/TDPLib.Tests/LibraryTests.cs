@@ -90,7 +90,7 @@ namespace TDPLib.Tests
         }
 
         private bool CheckSsid(string[] registered, bool lastState, DateTime lastConfirmed, double waitHours) =>
-            SvcUtils.Check_SSID2(registered, lastState, lastConfirmed, waitHours, TdpModule.SETTING, false, out _);
+            SvcUtils.Check_SSID(registered, lastState, lastConfirmed, waitHours, TdpModule.SETTING, false, out _);
 
         [Fact]
         public void CheckSsidMatchesExactAndWildcardAndWaits()
@@ -134,12 +134,12 @@ namespace TDPLib.Tests
         [Fact]
         public void SimCardRemovalAndWwanIdsRoundTrip()
         {
-            Assert.False(SvcUtils.CheckSimCard3(TdpModule.SETTING, false));
+            Assert.False(SvcUtils.CheckSimCard(TdpModule.SETTING, false));
             var modem = Path.Combine(_dir, "modem.txt");
             File.WriteAllLines(modem, new[] { "IMEI=3520", "Status=DeviceReady", "ICCID=8981", "Phone=0901,0902" });
-            Assert.False(SvcUtils.CheckSimCard3(TdpModule.SETTING, false));
+            Assert.False(SvcUtils.CheckSimCard(TdpModule.SETTING, false));
 
-            var ids = WwanInfo.GetWwanIds2(WwanInfo.GetMbiInfo2());
+            var ids = WwanInfo.GetWwanIds(WwanInfo.GetMbiInfo());
             SvcUtils.SaveWwanIds(ids, TdpModule.SETTING, false);
             var loaded = SvcUtils.LoadWwanIds(TdpModule.SETTING, false);
             Assert.Equal("8981", loaded.SimIccId);
@@ -148,7 +148,7 @@ namespace TDPLib.Tests
             Assert.Null(SvcUtils.LoadWwanIds(TdpModule.SETTING, false));
 
             File.WriteAllLines(modem, new[] { "Status=SimNotInserted" });
-            Assert.True(SvcUtils.CheckSimCard3(TdpModule.SETTING, false));
+            Assert.True(SvcUtils.CheckSimCard(TdpModule.SETTING, false));
         }
     }
 }

@@ -130,7 +130,7 @@ namespace TDPLib.Tests
         public void PolicyIsLoadedFromPolicyData()
         {
             Policy(16 | 512, "192.0.2.9, 192.0.2.10", s => { s.UnlockKey = "K1"; s.TimerLockHour = 3; });
-            Assert.Equal("K1", TdpSvc.Obj.UnlockKey);
+            Assert.Equal("K1", TdpSvc.Policy.UnlockKey);
             Assert.True((bool)typeof(TdpSvc).GetField("_checkDg", Members).GetValue(_svc));
             Assert.Equal(new[] { IPAddress.Parse("192.0.2.9"), IPAddress.Parse("192.0.2.10") },
                 (IPAddress[])typeof(TdpSvc).GetField("_registeredDgAddresses", Members).GetValue(_svc));
@@ -200,10 +200,10 @@ namespace TDPLib.Tests
         {
             Policy(0);
             CommonUtils.SetRegistryValue(Consts.RegSubKeyTdp, Consts.ValueNameClientStatus, (int)AgentStatus.REMOTE_WIPE, RegistryValueKind.DWord);
-            Call("_watcher2_EventArrived", null, null);
+            Call("ClientStatusWatcher_EventArrived", null, null);
             AssertLock(HidLockState.LOCK, ActionFactor.WIPE_CLOUD);
             Assert.Contains("/CALNOREX /S4", File.ReadAllText(Path.Combine(_dir, "wipe.log")));
-            Assert.Equal("0", Reg(Consts.ValueNameLaseReturnCode));
+            Assert.Equal("0", Reg(Consts.ValueNameLastReturnCode));
         }
 
         [Fact]
