@@ -41,7 +41,7 @@ namespace MainService
         /// are keys.
         /// </summary>
         private static readonly Dictionary<uint, char> DriveLetters =
-            "ABCDEFGHIJKLMNOPQRSTUVWXYZ".ToDictionary(c => 1u << (c - "ABCDEFGHIJKLMNOPQRSTUVWXYZ"[0]));
+            "ABCDEFGHIJKLMNOPQRSTUVWXYZ".ToDictionary(c => 1u << (c - 'A'));
 
         /// <summary>
         /// Removable drives keyed by the first character of the drive name, such as 'E' for "E:\".
@@ -234,11 +234,11 @@ namespace MainService
                         Utils.Verbose("HandlePowerBroadcastMessage: Received GUID is GUID_MONITOR_POWER_ON", TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
                         // For the monitor-power setting only 0 and 1 change the flag; any other
                         // value leaves IsDisplayOn as it was.
-                        if (ps.Data == 0) {
+                        if (ps.Data == (byte)MonitorDisplayState.PowerMonitorOff) {
                             Utils.Verbose("HandlePowerBroadcastMessage: Monitor Power is OFF", TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
                             TdpSvc.IsDisplayOn = false;
                         }
-                        else if (ps.Data == 1) {
+                        else if (ps.Data == (byte)MonitorDisplayState.PowerMonitorOn) {
                             Utils.Verbose("HandlePowerBroadcastMessage: Monitor Power is ON", TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
                             TdpSvc.IsDisplayOn = true;
                         }
@@ -248,15 +248,15 @@ namespace MainService
                         // For the console display state, anything but 0 counts as on: 2 (dimmed)
                         // sets true, and an unknown value such as 5 also sets true.
                         switch (ps.Data) {
-                            case 0:
+                            case (byte)MonitorDisplayState.PowerMonitorOff:
                                 Utils.Verbose("HandlePowerBroadcastMessage: Monitor Power is OFF", TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
                                 TdpSvc.IsDisplayOn = false;
                                 break;     
-                            case 1:
+                            case (byte)MonitorDisplayState.PowerMonitorOn:
                                 Utils.Verbose("HandlePowerBroadcastMessage: Monitor Power is ON", TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
                                 TdpSvc.IsDisplayOn = true;
                                 break;
-                            case 2:
+                            case (byte)MonitorDisplayState.PowerMonitorDim:
                                 Utils.Verbose("HandlePowerBroadcastMessage: Monitor Power is Dimmer", TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
                                 TdpSvc.IsDisplayOn = true;
                                 break;
@@ -380,7 +380,6 @@ namespace MainService
                     // non-volume header yields '\0'. Removing a key that is not in _drives does
                     // nothing.
                     var removedDriveLetter = GetDriveLetterFromDeviceVolume(ref m);
-                    _drives.TryGetValue(removedDriveLetter, out var driveInfoUnused);                    
                     _drives.Remove(removedDriveLetter);
                     Utils.Verbose("HandleDeviceChangeMessage: Device removed : " + removedDriveLetter, TdpModule.MODULE_MAINSERVICE, TdpSvc.EncryptDebugLog);
                     // When the removed letter is the unlock-key drive, force unlock is cleared in
@@ -481,8 +480,7 @@ namespace MainService
         {
             var driveLetter = '\0';
             var v = (DevBroadcastVolume)Marshal.PtrToStructure(m.LParam, typeof(DevBroadcastVolume));
-            // 2 is the volume device type, the same value as DbtDevtyp.DbtDevtypVolume.
-            if (v.dbcv_DeviceType != 2) {
+            if (v.dbcv_DeviceType != (uint)DbtDevtyp.DbtDevtypVolume) {
                 return driveLetter;
             }
             // TryGetValue sets driveLetter to '\0' on a miss. A mask of 0x14, naming both C and E,
@@ -519,7 +517,7 @@ namespace MainService
             var deviceInterface = new DevBroadcastDeviceinterface
             {
                 dbcc_Size = Marshal.SizeOf(new DevBroadcastDeviceinterface()),
-                dbcc_DeviceType = 5 // DBT_DEVTYP_DEVICEINTERFACE
+                dbcc_DeviceType = (int)DbtDevtyp.DbtDevtypDeviceinterface
             };
             deviceInterface.dbcc_Reserved = 0;
             deviceInterface.dbcc_ClassGuid = guid;
@@ -545,7 +543,7 @@ namespace MainService
             var deviceInterface = new DevBroadcastVolume
             {
                 dbcv_Size = (uint)Marshal.SizeOf(new DevBroadcastVolume()),
-                dbcv_DeviceType = 2, // DBT_DEVTYP_VOLUME
+                dbcv_DeviceType = (uint)DbtDevtyp.DbtDevtypVolume,
                 dbcv_Reserved = 0,
                 dbcv_Flags = 1, // DBTF_MEDIA
                 dbcv_UnitMask = 32767

@@ -178,7 +178,6 @@ namespace MainService
                 CommonUtils.DisableWindowsLockScreen(_antiNoLockScreen);
             }
 
-            ModernStandbySupport = false;
             ModernStandbySupport = CommonUtils.IsInstantGoSupport();
             Utils.Verbose(ModernStandbySupport ? "OnStart: Modern Standby supported system."
                 : "OnStart: Modern Standby is not supported.", ModuleName, EncryptDebugLog);
@@ -206,14 +205,14 @@ namespace MainService
 
             try
             {
-                Registry.LocalMachine.OpenSubKey("Software\\CalnoRex\\TrustDelete").Close();
+                Registry.LocalMachine.OpenSubKey(Consts.RegKeyTd).Close();
             }
             catch (NullReferenceException)
             {
-                RegistryKey regKey = Registry.LocalMachine.CreateSubKey("Software\\CalnoRex\\TrustDelete");
+                RegistryKey regKey = Registry.LocalMachine.CreateSubKey(Consts.RegKeyTd);
                 if (regKey != null)
                 {
-                    regKey.SetValue("____01", _tdPreset);
+                    regKey.SetValue(Consts.TdIni, _tdPreset);
                     regKey.Flush();
                     regKey.Close();
                 }
@@ -854,7 +853,7 @@ namespace MainService
 
             if (ProbationCount < MaxCountOfProbation)
             {
-                Utils.Verbose($"timer_Elapsed: In Probation(Count={ProbationCount}/25)", ModuleName, EncryptDebugLog);
+                Utils.Verbose($"timer_Elapsed: In Probation(Count={ProbationCount}/{MaxCountOfProbation})", ModuleName, EncryptDebugLog);
 
                 ProbationCount++;
             }
@@ -868,7 +867,7 @@ namespace MainService
                 ForceUnlockFactor == ActionFactor.REMOVABLE_MEDIA_FOUND ||
                 ForceUnlockFactor == ActionFactor.UNLOCKKEY))
             {
-                if (!CommonUtils.FileExists(UnlockKeyDrive + @":\unlock.txt"))
+                if (!CommonUtils.FileExists(UnlockKeyDrive + @":\" + Consts.UnlockFile))
                 {
                     Utils.Verbose($"timer_Elapsed: Can't find unlock.txt. Disabled ForceUnlock", ModuleName, EncryptDebugLog);
                     ForceUnlockFactor = ActionFactor.NOMEDIA;
@@ -978,7 +977,7 @@ namespace MainService
                 }
 
                 var obTools32LockState =
-                    int.Parse(CommonUtils.GetRegistryValue64("SOFTWARE\\CalnoRex\\CalnoRexTools", "State", 0).ToString());
+                    int.Parse(CommonUtils.GetRegistryValue64(Consts.RegKeyObTools, Consts.ValueNameState, 0).ToString());
 
                 Utils.Verbose("CurrentLockStatus=" + CurrentLockState + ", ObTools status=" + obTools32LockState, ModuleName, EncryptDebugLog);
 
@@ -1679,8 +1678,8 @@ namespace MainService
                 var parsedDg = Policy.DefaultGateway.Replace(" ", "").Replace("　", "").Split(_delimiterChars, StringSplitOptions.RemoveEmptyEntries);
                 _registeredDgAddresses = new IPAddress[parsedDg.Length];
                 var cnt = parsedDg.Length;
-                if (cnt > 3)
-                    cnt = 3;
+                if (cnt > Consts.DefaultGwCountsMax)
+                    cnt = Consts.DefaultGwCountsMax;
 
                 for (var i = 0; i < cnt; i++)
                 {
@@ -1715,10 +1714,10 @@ namespace MainService
                 {
                     Utils.Verbose("LoadSettings: Policy.Ssid=" + Policy.Ssid, ModuleName, EncryptDebugLog);
                     var parsedSsid = Policy.Ssid.Split(_delimiterChars, StringSplitOptions.RemoveEmptyEntries);
-                    _registeredSsids = new string[Math.Min(parsedSsid.Length, 10)];
+                    _registeredSsids = new string[Math.Min(parsedSsid.Length, Consts.SsidCountsMax)];
                     var cnt = parsedSsid.Length;
-                    if (cnt > 10)
-                        cnt = 10;
+                    if (cnt > Consts.SsidCountsMax)
+                        cnt = Consts.SsidCountsMax;
 
                     for (var i = 0; i < cnt; i++)
                     {

@@ -93,7 +93,7 @@ namespace TDPCommSvc
             }
 
             var pollingData = CommUtils.SendPollingRequest(ModuleName, primary, secondary, useSsl, proxy, _encryptDebugLog, uuid);
-            if (pollingData.HttpStatus == HttpStatusCode.NoContent || pollingData.AgentStatus == 2)
+            if (pollingData.HttpStatus == HttpStatusCode.NoContent || pollingData.AgentStatus == (int)AgentStatus.REMOVED)
             {
                 Utils.Verbose("Poll: This PC is unregistered", ModuleName, _encryptDebugLog);
                 CommonUtils.KillProcesses("TDPInform");

@@ -14,7 +14,7 @@ namespace TDPLib
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
             var val = reader.Value.ToString();
-            return val == "1" ? true : false;
+            return val == "1";
         }
 
         public override bool CanConvert(Type objectType)

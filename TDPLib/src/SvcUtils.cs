@@ -616,7 +616,7 @@ namespace TDPLib
                     CreateNoWindow = true,
                     UseShellExecute = false,
                     FileName = Consts.OblockFullPath,
-                    Arguments = "oblock"
+                    Arguments = Consts.HidLockCommand
                 };
                 process.Start();
                 process.WaitForExit();
@@ -633,7 +633,7 @@ namespace TDPLib
                     CreateNoWindow = true,
                     UseShellExecute = false,
                     FileName = Consts.OblockFullPath,
-                    Arguments = "obunlock"
+                    Arguments = Consts.HidUnlockCommand
                 };
                 process.Start();
                 process.WaitForExit();
@@ -649,10 +649,7 @@ namespace TDPLib
 
             if (location != null)
             {
-                string path;
-                {
-                    path = Consts.LogPath + "NECLocationLog.csv";
-                }
+                string path = Consts.LogPath + Consts.NecLocationLogFile;
                 string logContent = DateTime.UtcNow + "," + location.Latitude + "," + location.Longitude + "," + location.Accuracy + Environment.NewLine;
                 LoggingToFile(path, logContent);
                 Thread.Sleep(500);

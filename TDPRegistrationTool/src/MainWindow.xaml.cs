@@ -14,7 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using TDPLib;
-using DateTime = System.DateTime;
 
 namespace TDPRegistrationTool
 {
@@ -96,7 +95,7 @@ namespace TDPRegistrationTool
             _policyId = CommonUtils.GetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "PolicyId", string.Empty).ToString();
             _pollingInterval = int.Parse(CommonUtils.GetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "Polling", 9999).ToString());
             _useSsl = bool.Parse(CommonUtils.GetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "UseSSL", true).ToString());
-            _proxyType = int.Parse(CommonUtils.GetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyType", 1).ToString());
+            _proxyType = int.Parse(CommonUtils.GetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyType", (int)ProxyType.OsSetting).ToString());
 
             Utils.Verbose("Window_Loaded: _primaryTargetServer=" + _primaryTargetServer, TdpModule.TDPReg, _encryptDebugLog);
             Utils.Verbose("Window_Loaded: _secondaryTargetServer=" + _secondaryTargetServer, TdpModule.TDPReg, _encryptDebugLog);
@@ -242,20 +241,20 @@ namespace TDPRegistrationTool
 
                 if (RbtnNoProxy.IsChecked == true)
                 {
-                    CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyType", 0, Microsoft.Win32.RegistryValueKind.DWord);
+                    CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyType", (int)ProxyType.NoProxy, Microsoft.Win32.RegistryValueKind.DWord);
                     CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyServer", string.Empty, Microsoft.Win32.RegistryValueKind.String);
                     CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyPort", 80, Microsoft.Win32.RegistryValueKind.DWord);
                 }
                 else if (RbtnOsSetting.IsChecked == true)
                 {
-                    CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyType", 1, Microsoft.Win32.RegistryValueKind.DWord);
+                    CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyType", (int)ProxyType.OsSetting, Microsoft.Win32.RegistryValueKind.DWord);
                     CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyServer", string.Empty, Microsoft.Win32.RegistryValueKind.String);
                     CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyPort", 80, Microsoft.Win32.RegistryValueKind.DWord);
                     CommUtils.SaveProxySettingToXml(_proxySetting);
                 }
                 else if (RbtnUseSpecific.IsChecked == true)
                 {
-                    CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyType", 2, Microsoft.Win32.RegistryValueKind.DWord);
+                    CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyType", (int)ProxyType.UseSpecific, Microsoft.Win32.RegistryValueKind.DWord);
                     CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyServer", TboxProxyServer.Text, Microsoft.Win32.RegistryValueKind.String);
                     CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyPort", TboxProxyPort.Text, Microsoft.Win32.RegistryValueKind.DWord);
                 }
@@ -404,13 +403,13 @@ namespace TDPRegistrationTool
             {
                 if (RbtnNoProxy.IsChecked == true)
                 {
-                    CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyType", 0, Microsoft.Win32.RegistryValueKind.DWord);
+                    CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyType", (int)ProxyType.NoProxy, Microsoft.Win32.RegistryValueKind.DWord);
                     CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyServer", string.Empty, Microsoft.Win32.RegistryValueKind.String);
                     CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyPort", 80, Microsoft.Win32.RegistryValueKind.DWord);
                 }
                 else if (RbtnOsSetting.IsChecked == true)
                 {
-                    CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyType", 1, Microsoft.Win32.RegistryValueKind.DWord);
+                    CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyType", (int)ProxyType.OsSetting, Microsoft.Win32.RegistryValueKind.DWord);
                     CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyServer", string.Empty, Microsoft.Win32.RegistryValueKind.String);
                     CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyPort", 80, Microsoft.Win32.RegistryValueKind.DWord);
                     CommUtils.SaveProxySettingToXml(CommUtils.GetOsProxySetting());
@@ -430,7 +429,7 @@ namespace TDPRegistrationTool
                         return;
                     }
 
-                    CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyType", 2, Microsoft.Win32.RegistryValueKind.DWord);
+                    CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyType", (int)ProxyType.UseSpecific, Microsoft.Win32.RegistryValueKind.DWord);
                     CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyServer", TboxProxyServer.Text, Microsoft.Win32.RegistryValueKind.String);
                     CommonUtils.SetRegistryValue(@"SOFTWARE\CalnoRex\TDP", "ProxyPort", TboxProxyPort.Text, Microsoft.Win32.RegistryValueKind.DWord);
                 }
@@ -508,7 +507,7 @@ namespace TDPRegistrationTool
             //ポーリング実行
             var pollingData = CommUtils.SendPollingRequest(TdpModule.TDPReg, _primaryTargetServer, _secondaryTargetServer, _useSsl, _proxySetting, _encryptDebugLog, uuid);
 
-            if (pollingData.HttpStatus == HttpStatusCode.NoContent || pollingData.AgentStatus == 2)
+            if (pollingData.HttpStatus == HttpStatusCode.NoContent || pollingData.AgentStatus == (int)AgentStatus.REMOVED)
             {
                 //HTTP204が帰った場合の処理
                 if (CommonUtils.KillProcesses("TDPInform"))

@@ -2,10 +2,7 @@
  * Code-behind for the Waiting window; its constructor loads the markup that holds the spinner and
  * the message label.
  */
-using CommonLib;
-using System.Media;
 using System.Windows;
-using System.Windows.Controls;
 
 namespace TDPRegistrationTool
 {
