@@ -64,7 +64,7 @@ namespace MainService
         /// Handle returned by the interface registration; FormClosing unregisters it. The volume
         /// registration's handle is not kept here.
         /// </summary>
-        private nint _mHNotifyDevNode;
+        private nint _hidNotificationHandle;
         /// <summary>
         /// Time of the last interface arrival that passed the lock check; MinValue lets the first
         /// arrival through the one-second duplicate filter.
@@ -527,7 +527,7 @@ namespace MainService
             Marshal.StructureToPtr(deviceInterface, buffer, true);
 
             // register
-            _mHNotifyDevNode = NativeMethods.RegisterDeviceNotification(Handle, buffer, DeviceNotifyWindowHandle);
+            _hidNotificationHandle = NativeMethods.RegisterDeviceNotification(Handle, buffer, DeviceNotifyWindowHandle);
 
             // free
             Marshal.FreeHGlobal(buffer);
@@ -559,11 +559,11 @@ namespace MainService
         }
 
         /// <summary>
-        /// Unregisters only the interface notification stored in _mHNotifyDevNode.
+        /// Unregisters only the interface notification stored in _hidNotificationHandle.
         /// </summary>
         private void HiddenForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            NativeMethods.UnregisterDeviceNotification(_mHNotifyDevNode);
+            NativeMethods.UnregisterDeviceNotification(_hidNotificationHandle);
         }
 
         /// <summary>
